@@ -1,0 +1,19 @@
+/*
+ * Converts typed ID structs to byte columns; Create rebuilds an ID from the stored bytes.
+ */
+using System.Buffers.Binary;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Belrorel.Pos.Primitives.Ids;
+
+namespace Belrorel.Pos.Infrastructure.Conversions;
+
+public sealed class PrefixedIdConverter<TId> : ValueConverter<TId, byte[]> where TId : struct, IPrefixedId
+{
+    /// <summary>
+    /// Wraps the bytes in a Ulid and calls TId's Ulid constructor by reflection; if TId has no such
+    /// constructor, Activator throws MissingMethodException.
+    /// </summary>
+    private static TId Create(byte[] value) =>
+        (TId)Activator.CreateInstance(typeof(TId), new Ulid(value))!;
+}
