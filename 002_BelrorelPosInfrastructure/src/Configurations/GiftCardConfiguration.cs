@@ -31,6 +31,7 @@ public sealed class GiftCardConfiguration : IEntityTypeConfiguration<GiftCard>
         builder.HasIndex(c => new { c.MerchantId, c.Number }).IsUnique();
         // EF appends `WHERE UpdatedAt = @old` to each UPDATE, so a concurrent change surfaces as a conflict.
         builder.Property(c => c.UpdatedAt).IsConcurrencyToken();
+        builder.HasOne(c => c.IssuedBy).WithMany().HasForeignKey(c => c.IssuedByEmployeeId);
     }
 }
 

@@ -10,6 +10,12 @@ namespace Belrorel.Pos.Infrastructure.Conversions;
 
 public sealed class PrefixedIdConverter<TId> : ValueConverter<TId, byte[]> where TId : struct, IPrefixedId
 {
+    /// <summary>Stores the Ulid's 16 bytes (a bytea column) and rebuilds the id from them.</summary>
+    public PrefixedIdConverter()
+        : base(id => id.Value.ToByteArray(), bytes => Create(bytes))
+    {
+    }
+
     /// <summary>
     /// Wraps the bytes in a Ulid and calls TId's Ulid constructor by reflection; if TId has no such
     /// constructor, Activator throws MissingMethodException.

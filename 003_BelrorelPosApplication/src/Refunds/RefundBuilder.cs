@@ -248,7 +248,7 @@ public sealed class RefundBuilder
             ShiftId = context.ShiftId,
             CustomerId = _originalTransaction.CustomerId,
             OriginalTransactionId = _originalTransaction.Id,
-            RefundType = RefundType.Linked,
+            RefundType = RefundType.Receipted,
             RefundNumber = context.RefundNumber,
             Subtotal = subtotal,
             TaxTotal = taxTotal,

@@ -28,7 +28,7 @@ public sealed class FlatRateTaxCalculator : ITaxRates
             throw new ArgumentOutOfRangeException(nameof(rate), "Tax rate cannot be negative.");
         _rate = rate;
         // The rule holds the rate in ten-thousandths, so 0.07 becomes 700.
-        _rule = new TaxRule(RateId, "Sales tax", (int)decimal.Round(rate * 10000m), AmountsAreTaxInclusive: false);
+        _rule = new TaxRule(RateId, "Sales tax", (int)decimal.Round(rate * 10000m), IsCompound: false);
     }
 
     public static readonly TaxRateId RateId = new(Ulid.Parse("00000000000000000000F1A707"));
