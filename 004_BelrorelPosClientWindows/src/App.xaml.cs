@@ -201,13 +201,13 @@ public partial class App : System.Windows.Application
         await settings.LoadAsync();
 
         MainViewModel shell = _host.Services.GetRequiredService<MainViewModel>();
-        // The isBlocked predicate is true only while the shell shows a SaleViewModel and
+        // The canLock predicate is true only while the shell shows a SaleViewModel and
         // Windows.Count is at most one, meaning no window other than the main one is open. lockNow
         // does nothing if the current screen is no longer a sale when it runs.
         var inactivity = new InactivityLock(
             _host.Services.GetRequiredService<SessionState>(),
             settings,
-            isBlocked: () => shell.CurrentViewModel is SaleViewModel && Windows.Count <= 1,
+            canLock: () => shell.CurrentViewModel is SaleViewModel && Windows.Count <= 1,
             lockNow: () => (shell.CurrentViewModel as SaleViewModel)?.LockForInactivity());
 
         // PreProcessInput sees every input on the UI thread before routing. Plain mouse moves are
@@ -312,7 +312,7 @@ public partial class App : System.Windows.Application
 
         // Sync broadcasts pass outcomes to every open POS screen (staff and tax refreshes on the
         // sign-in screen) and feeds the state banner and offline-queue warning.
-        services.AddSingleton<SyncStatus>();
+        services.AddSingleton<Sync.SyncStatus>();
 
         // The background signal that wakes SyncEngine the moment an outbox row is queued.
         services.AddSingleton<OutboxSignal>();
@@ -402,7 +402,7 @@ public partial class App : System.Windows.Application
                     .Options),
             sp.GetRequiredService<ITillApi>(),
             sp.GetRequiredService<OutboxSignal>(),
-            sp.GetRequiredService<SyncStatus>()));
+            sp.GetRequiredService<Sync.SyncStatus>()));
 
         // Transient, so each navigation to the sale screen gets a fresh view-model.
         services.AddTransient<SaleViewModel>();

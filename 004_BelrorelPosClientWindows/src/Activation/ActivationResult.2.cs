@@ -27,7 +27,7 @@ public abstract record ActivationResult
     /// </summary>
     public sealed record Success(
         TerminalContext Context,
-        Belrorel.Pos.Infrastructure.Activation.ActivationApplyResult Applied
+        ActivationApplyResult Applied
     ) : ActivationResult;
     public sealed record OwnerPinRequired : ActivationResult;
     public sealed record WeakPin(string Message) : ActivationResult;

@@ -240,10 +240,10 @@ public static class LocalTerminalIdentity
             }
 
             // Role names are matched case-insensitively. A null or unknown role falls back to
-            // ClientDefault.
+            // Cashier.
             var role = Enum.TryParse<Belrorel.Pos.Domain.Common.EmployeeRole>(dto.Role, true, out var parsedRole)
                 ? parsedRole
-                : Belrorel.Pos.Domain.Common.EmployeeRole.ClientDefault;
+                : Belrorel.Pos.Domain.Common.EmployeeRole.Cashier;
             if (existing.TryGetValue(employeeId, out var employee))
             {
                 employee.DisplayName = dto.DisplayName;

@@ -34,7 +34,7 @@ public sealed class ManagerOverrideService : IManagerApproval
     {
         var viewModel = _viewModelFactory();
         configure(viewModel);
-        var window = new ManagerOverrideWindow(viewModel) { Owner = Application.Current?.MainWindow };
+        var window = new ManagerOverrideWindow(viewModel) { Owner = System.Windows.Application.Current?.MainWindow };
         // Cancel, close or a null dialog result all yield null, which callers receive as no
         // approval.
         return window.ShowDialog() == true ? viewModel.ApprovedByEmployeeId : null;

@@ -37,7 +37,7 @@ public sealed class CustomerPrompt : ICustomerPrompt
         var viewModel = new CustomerPickerViewModel(_directory(), hasCustomer);
         var window = new CustomerPickerWindow(viewModel)
         {
-            Owner = Application.Current?.MainWindow,
+            Owner = System.Windows.Application.Current?.MainWindow,
         };
         // Any dialog result other than true, including simply closing the window, counts as
         // cancelled.

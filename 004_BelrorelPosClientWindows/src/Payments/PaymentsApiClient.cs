@@ -137,13 +137,14 @@ public sealed class PaymentsApiClient
 
         using HttpResponseMessage response = await client.SendAsync(message, cancellationToken);
         // A 404 returns NotFound without reading the body. Any 409 is mapped to AlreadySucceeded,
-        // with its body parsed as the status. Any other success returns Cancelled.
+        // with its body parsed as the status. Any other success returns Cancelled. The outcome
+        // comes from the status code, so an empty or unreadable body leaves the status null.
         switch (response.StatusCode)
         {
             case HttpStatusCode.NotFound:
                 return new PaymentCancelResult(PaymentCancelOutcome.NotFound, null);
             case HttpStatusCode.Conflict:
-                PaymentStatusResponse? conflicted = await response.Content.ReadFromJsonAsync<PaymentStatusResponse>(cancellationToken);
+                PaymentStatusResponse? conflicted = await ReadStatusOrNullAsync(response, cancellationToken);
                 return new PaymentCancelResult(PaymentCancelOutcome.AlreadySucceeded, conflicted);
             default:
                 if (!response.IsSuccessStatusCode)
@@ -152,8 +153,20 @@ public sealed class PaymentsApiClient
                     throw new PaymentsApiException((int)response.StatusCode, body);
                 }
 
-                PaymentStatusResponse? payload = await response.Content.ReadFromJsonAsync<PaymentStatusResponse>(cancellationToken);
+                PaymentStatusResponse? payload = await ReadStatusOrNullAsync(response, cancellationToken);
                 return new PaymentCancelResult(PaymentCancelOutcome.Cancelled, payload);
+        }
+    }
+
+    private static async Task<PaymentStatusResponse?> ReadStatusOrNullAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await response.Content.ReadFromJsonAsync<PaymentStatusResponse>(cancellationToken);
+        }
+        catch (JsonException)
+        {
+            return null;
         }
     }
 }

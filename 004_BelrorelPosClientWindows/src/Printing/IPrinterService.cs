@@ -22,13 +22,13 @@ public interface IPrinterService
 
     event EventHandler<PrintResult>? JobFinished;
 
-    Task<PrintResult> PrintReceiptAsync(ReceiptDocument document, bool openDrawer, CancellationToken cancellationToken);
+    Task<PrintResult> PrintReceiptAsync(ReceiptDocument document, bool openDrawer = false, CancellationToken cancellationToken = default);
 
-    Task<PrintResult> PrintShiftReportAsync(ZReport report, ShiftReportKind kind, PrintHeader header, CancellationToken cancellationToken);
+    Task<PrintResult> PrintShiftReportAsync(ZReport report, ShiftReportKind kind, PrintHeader header, CancellationToken cancellationToken = default);
 
-    Task<PrintResult> PrintTestPageAsync(PrintHeader header, PrinterSettings? settings, CancellationToken cancellationToken);
+    Task<PrintResult> PrintTestPageAsync(PrintHeader header, PrinterSettings? settings, CancellationToken cancellationToken = default);
 
-    Task<PrintResult> OpenDrawerAsync(PrinterSettings? settings, CancellationToken cancellationToken);
+    Task<PrintResult> OpenDrawerAsync(PrinterSettings? settings = null, CancellationToken cancellationToken = default);
 
-    Task<PrinterStatus> CheckStatusAsync(PrinterSettings settings, CancellationToken cancellationToken);
+    Task<PrinterStatus> CheckStatusAsync(PrinterSettings settings, CancellationToken cancellationToken = default);
 }

@@ -7,7 +7,6 @@
  */
 using Microsoft.Extensions.Logging;
 
-using Belrorel.Pos.Application.Common;
 using Belrorel.Pos.Application.Shifts;
 using Belrorel.Pos.Client.Windows.Printing.EscPos;
 using Belrorel.Pos.Primitives;
@@ -92,7 +91,7 @@ public sealed class ReceiptPrinter : IPrinterService {
 
         // Печать не удалась, но принтер на связи — ящик все равно пробуем открыть
         // отдельной командой.
-        if (result.Status?.State is PrinterState.CashDrawerOpen or PrinterState.CoverOpen) {
+        if (result.Status?.State is PrinterState.NoPaper or PrinterState.CoverOpen) {
             // This second send waits on the gate again, which works because SendAsync released it
             // before returning.
             var kick = await OpenDrawerAsync(settings, cancellationToken);

@@ -102,12 +102,12 @@ public static class ReceiptRenderer
             // A price-overridden line notes its original price; a gift-card line notes its full
             // code when asked for and the balance left on it.
             if (extra is not null && !extra.IsGiftCard && extra.OriginalUnitPriceMinor is long original)
-                page.Note = $"Price changed from {Money.Usd(original)}";
+                page = page with { Note = $"Price changed from {Money.Usd(original)}" };
             else if (extra is not null && extra.IsGiftCard)
-                page.Note = GiftCardNote(extra, fullGiftCardCodes,
+                page = page with { Note = GiftCardNote(extra, fullGiftCardCodes,
                                          giftCardBalances is not null
                                          && giftCardBalances.TryGetValue(l.Id, out long bal) ? bal : null)
-                            ?? l.Note;
+                            ?? l.Note };
 
             // Note still holds the line's own note unless replaced above. A price-changed line
             // loses it, while a gift-card line keeps it whenever GiftCardNote returns null.
@@ -149,12 +149,12 @@ public static class ReceiptRenderer
 
             // A card result a manager entered is marked on the card line; a stored-value tender
             // carries its own note.
-            page.Note = p.TenderType == TenderType.Card && manualEntries is not null
+            page = page with { Note = p.TenderType == TenderType.Card && manualEntries is not null
                         && manualEntries.ContainsKey(p.Id)
                 ? ManualEntryNote
                 : storedValue is not null && storedValue.TryGetValue(p.Id.ToString(), out var sv)
                     ? sv.ReceiptNote()
-                    : null;
+                    : null };
 
             // A manager-entered card result takes precedence over a stored-value note. The
             // stored-value dictionary is keyed by the payment id's string form, so a caller must
@@ -329,7 +329,7 @@ public static class ReceiptRenderer
         TenderType.Card => "Card",
         TenderType.GiftCard => "Gift Card",
         TenderType.StoreCredit => "Store Credit",
-        TenderType.ExchangeCredit => "Exchange Credit",
+        TenderType.Exchange => "Exchange Credit",
         TenderType.Check => "Check",
         _ => tender.ToString()
     };

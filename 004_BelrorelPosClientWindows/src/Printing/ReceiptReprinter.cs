@@ -14,6 +14,7 @@ using Belrorel.Pos.Client.Windows.Auth;
 using Belrorel.Pos.Client.Windows.Persistence;
 using Belrorel.Pos.Client.Windows.Refunds;
 using Belrorel.Pos.Client.Windows.Sales;
+using Belrorel.Pos.Domain.Common;
 using Belrorel.Pos.Domain.Identity;
 using Belrorel.Pos.Domain.Refunds;
 using Belrorel.Pos.Domain.Sales;
@@ -80,7 +81,7 @@ public sealed class ReceiptReprinter
         // That is exactly the paper someone walks off with, and reprinting it
         // later is how a demo or a test run ends up in front of a customer.
         var lastSale = await ctx.Transactions.AsNoTracking()
-            .Where(t => t.TerminalId == terminal.Id && t.Status == (int)TransactionStatus.Completed
+            .Where(t => t.TerminalId == terminal.Id && t.Status == TransactionStatus.Completed
                         && t.IsTrainingMode == _session.IsTrainingMode)
             .OrderByDescending(t => t.ClientRecordedAt)
             .Select(t => new { t.Id, t.ClientRecordedAt })
@@ -149,9 +150,9 @@ public sealed class ReceiptReprinter
             _session.CurrentTerminal!,
             cashier,
             storeText: _storeText?.Current,
-            whoPaid: whoPaid,
-            lineExtras: await SaleLineExtra.LoadForAsync(ctx, sale.Id, cancellationToken),
-            storedValueByCartLine: await StoredValuePayment.LoadForAsync(ctx, sale.Id.ToString(), cancellationToken));
+            manualEntries: whoPaid,
+            lines: await SaleLineExtra.LoadForAsync(ctx, sale.Id, cancellationToken),
+            storedValue: await StoredValuePayment.LoadForAsync(ctx, sale.Id.ToString(), cancellationToken));
 
         // The audit entry is written whatever the print result, and it names the employee doing
         // the reprint, not the original cashier.
@@ -194,9 +195,9 @@ public sealed class ReceiptReprinter
             _session.CurrentTerminal!,
             cashier,
             storeText: _storeText?.Current,
-            reason: extra?.ReasonCode,
+            reasonCode: extra?.ReasonCode,
             isTraining: extra?.IsTrainingMode ?? false,
-            storedValueByCartLine: await StoredValuePayment.LoadForAsync(ctx, refund.Id.ToString(), cancellationToken));
+            storedValue: await StoredValuePayment.LoadForAsync(ctx, refund.Id.ToString(), cancellationToken));
 
         var result = await _printer.PrintReceiptAsync(document, cancellationToken: cancellationToken);
         _audit?.Record("receipt.reprinted", _session.CurrentEmployee?.Id,

@@ -45,9 +45,9 @@ public sealed record HeldTender(
 
     public bool IsGiftCard => Kind == GiftCard;
     /// <summary>
-    /// Any kind other than GiftCard maps to AccountCredit, not just StoreCredit.
+    /// Any kind other than GiftCard maps to StoreCredit.
     /// </summary>
-    public TenderType TenderType => IsGiftCard ? TenderType.GiftCard : TenderType.AccountCredit;
+    public TenderType TenderType => IsGiftCard ? TenderType.GiftCard : TenderType.StoreCredit;
     public Money Amount => Money.Usd(AmountMinor);
     /// <summary>
     /// The balance shown after this payment, for example 5000 held minus 1200 spent gives 3800. It

@@ -16,7 +16,7 @@ namespace Belrorel.Pos.Client.Windows.Sales;
 /// the processor, the amount committed to it, and the request that produced it.
 /// </summary>
 public sealed record PendingCardPayment(
-    string PaymentIntentId,
+    string? PaymentIntentId,
     long AmountMinor,
     long? TipMinor,
     DateTimeOffset StartedAt,

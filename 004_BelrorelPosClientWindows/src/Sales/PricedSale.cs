@@ -110,7 +110,7 @@ public sealed record PricedSale(
                     Name = line.Rename?.OriginalName ?? line.Name,
                     Sku = line.Sku,
                     BasePrice = new Money(line.UnitPriceMinor, currency),
-                    Type = ProductType.Standard,
+                    Type = ProductType.Physical,
                     TaxClassId = line.TaxClassId is null
                         ? null
                         : TaxClassId.Parse(line.TaxClassId),
@@ -128,7 +128,7 @@ public sealed record PricedSale(
 
                 // An open-price line is re-added as open-price.
                 var restored = builder.AddLine(product, variant, line.Quantity,
-                    customUnitPrice: null, customPrice: line.OpenPrice);
+                    unitPrice: null, isOpenPrice: line.OpenPrice);
 
                 // The rename is replayed BEFORE the price override, under the approver that
                 // granted it.

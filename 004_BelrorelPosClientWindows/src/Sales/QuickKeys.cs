@@ -168,9 +168,9 @@ namespace Belrorel.Pos.Client.Windows.Sales
                         tiles[key.Slot] = tile;
                     }
                 }
-                // IsDefault is set on the page whose id equals chosen: the remembered page when it
+                // IsSelected is set on the page whose id equals chosen: the remembered page when it
                 // still exists, otherwise the lowest-Position page.
-                display.Add(new QuickKeyPageDisplay(page.Id, page.Name, tiles, IsDefault: page.Id == chosen));
+                display.Add(new QuickKeyPageDisplay(page.Id, page.Name, tiles, IsSelected: page.Id == chosen));
             }
             return display;
         }

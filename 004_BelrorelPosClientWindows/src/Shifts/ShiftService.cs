@@ -138,9 +138,9 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
         {
             throw new InvalidOperationException($"Shift {shift.Id} is already closed.");
         }
-        // FloatAdjustment is the only type allowed a zero or negative amount; every other type
+        // NoSale is the only type allowed a zero amount (it moves no cash); every other type
         // needs at least one minor unit.
-        if (eventType != CashEventType.FloatAdjustment && amount.MinorUnits <= 0)
+        if (eventType != CashEventType.NoSale && amount.MinorUnits <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(amount), "Cash event amount must be positive.");
         }
@@ -217,15 +217,15 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
                 $"Counted closing currency {countedClosing.Currency} doesn't match shift currency {shift.OpeningFloat.Currency}.");
         }
 
-        // The report is computed before ClosedAt is set or the DrawerClose event is added, and
-        // cashEvents is a separate list, so the closing count is not counted as a cash event in
-        // it.
-        var (transactions, refunds, cashEvents) = await LoadReportInputsAsync(shift, cancellationToken);
-        var report = ZReportCalculator.Build(shift, transactions, refunds, cashEvents, countedClosing);
-
+        // The report is computed after ClosedAt and ClosedBy are set, so it carries the close
+        // time, but before the Closing event is added, and cashEvents is a separate list, so the
+        // closing count is not counted as a cash event in it.
         var now = DateTimeOffset.UtcNow;
         shift.ClosedAt = now;
         shift.ClosedByEmployeeId = closingEmployee.Id;
+        var (transactions, refunds, cashEvents) = await LoadReportInputsAsync(shift, cancellationToken);
+        var report = ZReportCalculator.Build(shift, transactions, refunds, cashEvents, countedClosing);
+
         shift.CountedClosingAmount = countedClosing;
         // Expected amount and variance are copied from the report, so the stored shift figures
         // match the returned Z report.
@@ -238,7 +238,7 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
         {
             Id = CashEventId.New(),
             ShiftId = shift.Id,
-            EventType = CashEventType.DrawerClose,
+            EventType = CashEventType.Closing,
             Amount = countedClosing,
             EmployeeId = closingEmployee.Id,
             Reason = closingNote,
@@ -261,14 +261,14 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
             shiftDenominationCount.ClosingJson = Denominations.Serialize(denominations);
         }
 
-        // Built after the closing fields and DrawerClose event are set, so the Close payload
+        // Built after the closing fields and Closing event are set, so the Close payload
         // carries the final shift.
         _db.OutboxEntries.Add(await BuildOutboxEntryAsync(shift, "Close", now, cancellationToken, closingDenominations: denominations));
 
         // The variance audit record joins the same save, so it is written only if the close is.
         TillAuditLog.AddOnce(_db, TillAuditLog.ShiftVarianceEvent(
             shift, closingEmployee.Id, report.Cash.ExpectedClosing, countedClosing,
-            closingNote, inTrainingMode: _session.IsTrainingMode));
+            closingNote, isTrainingMode: _session.IsTrainingMode));
         await _db.SaveChangesAsync(cancellationToken);
 
         // The session's current shift is cleared only after the save goes through.
@@ -406,6 +406,10 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
 
     private async Task<OutboxEntry> BuildOutboxEntryAsync(Shift shift, string operation, DateTimeOffset now, CancellationToken cancellationToken, IReadOnlyList<DenominationCountDto>? openingDenominations = null, IReadOnlyList<DenominationCountDto>? closingDenominations = null)
     {
+        // Approvers and training markers are looked up per event, since the cash event rows don't
+        // carry them.
+        var approvers = await LoadApproversAsync(shift, cancellationToken);
+        var training = await LoadTrainingEventsAsync(shift, cancellationToken);
         // EntityId holds the shift id's value as bytes.
         var payload = new OutboxEntry
         {
@@ -415,22 +419,17 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
             Operation = operation,
             Endpoint = ShiftEndpoint,
             Method = "POST",
+            Payload = OutboxJson.Serialize(ShiftSyncMapper.ToRequest(shift, approvers, training, openingDenominations, closingDenominations)),
+            // A fresh key per entry keeps the Create, Update and Close entries for one shift distinct
+            // from each other.
+            IdempotencyKey = IdempotencyKey.New(),
+            // Pending with NextAttemptAt equal to now makes the entry eligible for sending at once.
+            Status = OutboxStatus.Pending,
+            CreatedAt = now,
+            NextAttemptAt = now,
+            Priority = 0,
+            SequenceNumber = await NextSequenceNumberAsync(cancellationToken),
         };
-
-        // Approvers and training markers are looked up per event, since the cash event rows don't
-        // carry them.
-        var approvers = await LoadApproversAsync(shift, cancellationToken);
-        var training = await LoadTrainingEventsAsync(shift, cancellationToken);
-        payload.Payload = OutboxJson.Serialize(ShiftSyncMapper.ToRequest(shift, approvers, training, openingDenominations, closingDenominations));
-        // A fresh key per entry keeps the Create, Update and Close entries for one shift distinct
-        // from each other.
-        payload.IdempotencyKey = IdempotencyKey.New();
-        // Pending with NextAttemptAt equal to now makes the entry eligible for sending at once.
-        payload.Status = OutboxStatus.Pending;
-        payload.CreatedAt = now;
-        payload.NextAttemptAt = now;
-        payload.Priority = 0;
-        payload.SequenceNumber = await NextSequenceNumberAsync(cancellationToken);
         return payload;
     }
 

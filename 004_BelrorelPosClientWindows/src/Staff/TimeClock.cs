@@ -229,7 +229,7 @@ public sealed class TimeClock
             Payload = OutboxJson.Serialize(request),
             IdempotencyKey = IdempotencyKey.New(),
             Status = OutboxStatus.Pending,
-            SequenceNumber = await db.NextOutboxSequenceAsync(cancellationToken),
+            SequenceNumber = await LocalNumbers.NextOutboxSequenceAsync(db, cancellationToken),
             CreatedAt = occurredAt,
             NextAttemptAt = occurredAt,
             Priority = 0

@@ -1,5 +1,6 @@
 /*
- * Phases a catalog sync can be in: idle, snapshotting, fetching a delta, or failed.
+ * Phases a catalog sync can be in: idle, snapshotting, fetching a delta, or failed; Applied is
+ * raised after a page or stock refresh that changed something, so screens reload.
  */
 namespace Belrorel.Pos.Client.Windows.Sync;
 
@@ -10,4 +11,5 @@ public enum CatalogSyncPhase
     Snapshotting,
     FetchingDelta,
     Failed,
+    Applied,
 }

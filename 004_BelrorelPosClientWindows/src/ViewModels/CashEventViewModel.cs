@@ -314,5 +314,5 @@ public partial class CashEventViewModel : ObservableObject
     /// Only owners and shift managers may open the drawer on a No Sale without a second person.
     /// </summary>
     internal static bool CanOpenDrawerAlone(EmployeeRole role) =>
-        role is EmployeeRole.Owner or EmployeeRole.ShiftManager;
+        role is EmployeeRole.Owner or EmployeeRole.ShiftLead;
 }

@@ -26,13 +26,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Belrorel.Pos.Application.Sales;
 using Belrorel.Pos.Client.Windows.Auth;
-using Belrorel.Pos.Client.Windows.Checkout;
 using Belrorel.Pos.Client.Windows.Inventory;
 using Belrorel.Pos.Client.Windows.Navigation;
 using Belrorel.Pos.Client.Windows.Persistence;
 using Belrorel.Pos.Client.Windows.Printing;
 using Belrorel.Pos.Client.Windows.Sales;
-using Belrorel.Pos.Client.Windows.Scanning;
 using Belrorel.Pos.Client.Windows.Sync;
 using Belrorel.Pos.Contracts.Sync;
 using Belrorel.Pos.Domain.Catalog;
@@ -276,8 +274,8 @@ public partial class CashPaymentViewModel : ObservableObject
                 CreatedAt = recordedAt,
                 NextAttemptAt = recordedAt,
                 Priority = 0,
+                SequenceNumber = await LocalNumbers.NextOutboxSequenceAsync(_context),
             };
-            outboxEntry.SequenceNumber = await LocalNumbers.NextOutboxSequenceAsync(_context);
 
             _context.Transactions.Add(transaction);
             _context.OutboxEntries.Add(outboxEntry);

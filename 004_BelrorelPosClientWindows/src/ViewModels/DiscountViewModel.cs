@@ -1,13 +1,16 @@
 /*
  * Holds the discount form's state: percent or amount mode, the entered value text, a reason and an
  * error message. The title, the base amount and whether Remove is offered are fixed at
- * construction. QuickPercent switches to percent mode and fills in the value. RemoveDiscount sets
- * Result to a Remove choice and raises CloseRequested with true, and Cancel raises it with false.
+ * construction. QuickPercent switches to percent mode and fills in the value. Apply checks the value
+ * and sets Result to an Apply choice, RemoveDiscount sets Result to a Remove choice, and both raise
+ * CloseRequested with true, while Cancel raises it with false.
  */
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using Belrorel.Pos.Client.Windows.Sales;
+using Belrorel.Pos.Domain.Common;
 using Belrorel.Pos.Primitives;
 
 namespace Belrorel.Pos.Client.Windows.ViewModels;
@@ -68,6 +71,40 @@ public partial class DiscountViewModel : ObservableObject
     {
         IsPercent = true;
         ValueText = percent;
+    }
+
+    /// <summary>
+    /// Turns the value into a percentage (0.01 to 100, two decimals at most) or an amount (more
+    /// than zero and no more than what it applies to), with the reason when one was typed.
+    /// </summary>
+    [RelayCommand]
+    private void Apply()
+    {
+        var reason = string.IsNullOrWhiteSpace(Reason) ? null : Reason.Trim();
+        if (IsPercent)
+        {
+            if (!decimal.TryParse(ValueText.Trim().TrimEnd('%'), NumberStyles.Number, CultureInfo.InvariantCulture, out var percent)
+                || percent <= 0 || percent > 100 || decimal.Round(percent, 2) != percent)
+            {
+                ErrorMessage = "Enter a percentage from 0.01 to 100.";
+                return;
+            }
+
+            Result = new DiscountChoice.Apply(DiscountType.Percentage, (int)(percent * 100), null, reason);
+        }
+        else
+        {
+            if (!EntryViewModel.TryParseMoney(ValueText, out var amount) || amount.MinorUnits <= 0
+                || amount.MinorUnits > _appliesTo.MinorUnits)
+            {
+                ErrorMessage = $"Enter an amount from $0.01 to {_appliesTo}.";
+                return;
+            }
+
+            Result = new DiscountChoice.Apply(DiscountType.FixedAmount, null, amount, reason);
+        }
+
+        CloseRequested?.Invoke(true);
     }
 
     [RelayCommand]

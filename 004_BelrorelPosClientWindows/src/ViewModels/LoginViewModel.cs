@@ -117,7 +117,7 @@ public partial class LoginViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var outcome = await _activation.DeactivateAsync();
+            var outcome = await _activation.DeactivateAsync(CancellationToken.None);
             // Only a Failure outcome is shown; any other result leaves ErrorMessage as it was.
             if (outcome is DeactivationResult.Failure failure)
                 ErrorMessage = failure.Message;
@@ -305,8 +305,8 @@ public partial class LoginViewModel : ObservableObject
             if (employee is null)
             {
                 RecordFailedPin();
-                ErrorMessage = "Invalid PIN.";
                 Pin = string.Empty;
+                ErrorMessage = "Invalid PIN.";
                 return;
             }
 
@@ -336,8 +336,8 @@ public partial class LoginViewModel : ObservableObject
         {
             // Signs out so a failure after SignIn doesn't leave a session without a screen for it.
             _session.SignOut();
-            ErrorMessage = "Sign-in failed: " + ex.Message;
             Pin = string.Empty;
+            ErrorMessage = "Sign-in failed: " + ex.Message;
         }
         finally { IsBusy = false; }
     }

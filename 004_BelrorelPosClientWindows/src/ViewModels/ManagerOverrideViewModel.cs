@@ -113,15 +113,15 @@ public partial class ManagerOverrideViewModel : ObservableObject
             var employee = await _authenticator.AuthenticateAsync(Pin);
             if (employee is null)
             {
-                ErrorMessage = "Invalid PIN.";
                 Pin = string.Empty;
+                ErrorMessage = "Invalid PIN.";
                 return;
             }
 
             if (!EmployeePolicies.CanApproveRefundOverride(employee.Role))
             {
-                ErrorMessage = "That employee can't authorize refund overrides.";
                 Pin = string.Empty;
+                ErrorMessage = "That employee can't authorize refund overrides.";
                 return;
             }
 

@@ -21,6 +21,7 @@ using Belrorel.Pos.Client.Windows.Sales;
 using Belrorel.Pos.Domain.Common;
 using Belrorel.Pos.Domain.Sales;
 using Belrorel.Pos.Primitives;
+using Ids = Belrorel.Pos.Primitives.Ids;
 
 namespace Belrorel.Pos.Client.Windows.ViewModels;
 
@@ -56,7 +57,7 @@ public partial class ReceiptDeliveryViewModel : ObservableObject
     {
         // Tags the entry with the formatted receipt number, the transaction id and the cause
         // "cash_sale"; the employee id is null when no one is signed in.
-        _audit?.Record("drawer.opened", _session.CurrentEmployee?.Id, transactionNumber: ReceiptNumbers.Format(_transaction.ReceiptNumber), transactionId: _transaction.Id, metadata: new Dictionary<string, object?> { ["cause"] = "cash_sale" });
+        _audit?.Record("drawer.opened", _session.CurrentEmployee?.Id, receiptNumber: ReceiptNumbers.Format(_transaction.ReceiptNumber), transactionId: _transaction.Id, details: new Dictionary<string, object> { ["cause"] = "cash_sale" });
     }
 
     [ObservableProperty]
@@ -232,7 +233,7 @@ public partial class ReceiptDeliveryViewModel : ObservableObject
             return;
         }
 
-        var result = await _printer.OpenDrawerAsync(ct: ct);
+        var result = await _printer.OpenDrawerAsync(cancellationToken: ct);
         if (result.IsSuccess)
         {
             _drawerPending = false;
@@ -381,19 +382,19 @@ public partial class ReceiptDeliveryViewModel : ObservableObject
             _session.CurrentLocation!,
             _session.CurrentTerminal,
             _session.CurrentEmployee,
-            template: ReceiptTemplate.ZplLabel2X11,
-            forPrint: forPrint,
+            template: ReceiptTemplate.Standard,
+            fullGiftCardCodes: forPrint,
             storeText: _storeText?.Current,
-            manualCardApprovedBy: approvedBy,
-            extrasByLine: _context.SaleLineExtras
+            manualEntries: approvedBy,
+            lines: _context.SaleLineExtras
                 .AsNoTracking()
                 .Where(e => e.TransactionId == _transaction.Id)
                 .ToDictionary(e => e.LineItemId),
-            storedValueRefs: _context.StoredValuePayments
+            storedValue: _context.StoredValuePayments
                 .AsNoTracking()
                 .Where(p => p.OwnerId == _transaction.Id.ToString())
                 .ToDictionary(p => p.PaymentId),
-            loadedGiftCardBalances: _giftCardBalances);
+            giftCardBalances: _giftCardBalances);
     }
 
     private void FinishAndReturnToSale()

@@ -101,6 +101,13 @@ public partial class RefundCompletionViewModel : ObservableObject
     public string GiftCardOptionText
         => GiftCardSource is var (_, last4) ? $"Back to gift card {GiftCardCodes.Mask(last4)}" : "Onto a gift card";
 
+    /// <summary>
+    /// Store credit goes onto the sale's customer, so a sale without one has none; training
+    /// refunds no stored value.
+    /// </summary>
+    public bool CanRefundToStoreCredit
+        => !_session.IsTrainingMode && _building.OriginalTransaction.CustomerId is not null;
+
     public string StoreCreditOptionText
         => _building.OriginalTransaction.Customer?.DisplayName is { } name
             ? $"To {name}'s store credit" : "To the customer's store credit";
@@ -220,9 +227,9 @@ public partial class RefundCompletionViewModel : ObservableObject
         // first UpdateSplit; in training no source is looked up.
         GiftCardSource = session.IsTrainingMode ? null : FindGiftCardSource(context, building.OriginalTransaction);
         TotalText = building.Builder.Total.ToString();
-        // The card is preselected whenever a card source was passed in, and its change handler
-        // clears the other flags and recomputes the split.
-        RefundToCard = cardSource is not null;
+        // The card is preselected whenever there is a card source (never in training), and its
+        // change handler clears the other flags and recomputes the split.
+        RefundToCard = CardSource is not null;
         EmailAddress = building.OriginalTransaction.Customer?.Email ?? string.Empty;
         // Needed when no card source was passed: RefundToCard stays false, its handler never
         // fires, and without this call the amounts would stay empty.
@@ -369,7 +376,7 @@ public partial class RefundCompletionViewModel : ObservableObject
                 // Stored before the call, so an exception thrown by SubmitAsync also leaves the
                 // attempt ready to resend.
                 _pendingCardRefund = (refund, sync);
-                var outcome = await _refunds.SubmitAsync(sync);
+                var outcome = await _refunds.SubmitAsync(sync, CancellationToken.None);
                 switch (outcome)
                 {
                     // The card legs take the server's status and reference, and the refund is
@@ -377,7 +384,7 @@ public partial class RefundCompletionViewModel : ObservableObject
                     case RefundSubmitResult.Recorded recorded:
                         ApplyServerPayments(refund, recorded.Response);
                         refund.ServerRecordedAt = recorded.Response.ServerRecordedAt;
-                        refund.SyncStatus = SyncStatus.Synced;
+                        refund.SyncStatus = Belrorel.Pos.Domain.Common.SyncStatus.Synced;
                         refundStatus = OutboxStatus.Synced;
                         _pendingCardRefund = null;
                         break;
@@ -459,7 +466,9 @@ public partial class RefundCompletionViewModel : ObservableObject
         catch (Exception ex)
         {
             // The refund is not marked complete. If a card submit was already under way, the saved
-            // attempt stays so a retry resends it.
+            // attempt stays so a retry resends it. Whatever a failed save left tracked is dropped,
+            // so a retry does not save it twice.
+            _context.ChangeTracker.Clear();
             ErrorMessage = $"Could not complete refund: {ex.Message}";
         }
         finally
@@ -538,17 +547,17 @@ public partial class RefundCompletionViewModel : ObservableObject
         var orig = _building.OriginalTransaction;
         return ReceiptRenderer.RenderRefund(
             refund,
-            receiptNumber: orig.ReceiptNumber,
+            originalReceiptNumber: orig.ReceiptNumber,
             merchant: _session.CurrentMerchant,
             location: _session.CurrentLocation,
             terminal: _session.CurrentTerminal,
             employee: _session.CurrentEmployee,
-            customerDisplayName: orig.Customer?.DisplayName,
-            duplicate: false,
-            storeTextOverride: _storeText?.Current,
+            customerName: orig.Customer?.DisplayName,
+            isReprint: false,
+            storeText: _storeText?.Current,
             reasonCode: _building.ReasonCode,
-            isTrainingMode: _completedTraining,
-            giftCardsByRefundPayment: _context.StoredValuePayments.AsNoTracking()
+            isTraining: _completedTraining,
+            storedValue: _context.StoredValuePayments.AsNoTracking()
                 .Where(p => p.OwnerId == refund.Id.ToString())
                 .ToDictionary(p => p.PaymentId));
     }
@@ -568,7 +577,7 @@ public partial class RefundCompletionViewModel : ObservableObject
         {
             // The status says the email was queued, not delivered, because the receipt is only
             // handed to the submitter's queue.
-            await new ReceiptEmailSubmitter(_context).EnqueueRefundAsync(_completedRefund, RenderReceipt(_completedRefund), email);
+            await new ReceiptEmailSubmitter(_context).EnqueueRefundAsync(_completedRefund, RenderReceipt(_completedRefund), email, CancellationToken.None);
             EmailStatus = "Refund receipt email queued for delivery.";
         }
         catch (Exception ex)
@@ -754,11 +763,11 @@ public partial class RefundCompletionViewModel : ObservableObject
         new RefundWireExtras(
             _building.ReasonCode,
             _session.IsTrainingMode,
-            GiftCardRefundTargets: refund is null ? null : refund.Payments
+            GiftCardLegs: refund is null ? null : refund.Payments
                 .Where(p => p.TenderType == TenderType.GiftCard)
                 .ToDictionary(p => p.Id, _ => new GiftCardRefundTarget(
                     GiftCardId: GiftCardSource?.GiftCardId,
-                    UseCard: GiftCardSource is null ? _giftCardCode : null)));
+                    GiftCardCode: GiftCardSource is null ? _giftCardCode : null)));
 
     /// <summary>Puts the server's status and processor reference in place of the on-till
     /// card legs' pending guesses.</summary>

@@ -248,7 +248,15 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             return;
         }
 
+        // AddToCart can add nothing (a locked cart, a cancelled variant or price prompt), so the
+        // units in the basket are compared before and after.
+        var before = _builder.Lines.Sum(l => l.Quantity);
         AddToCart(hit);
+        if (_builder.Lines.Sum(l => l.Quantity) == before)
+        {
+            return;
+        }
+
         // The search text is cleared only after a successful add, so on a miss the cashier can
         // still correct it.
         SearchText = string.Empty;
@@ -400,15 +408,16 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             return;
         }
 
-        // The whole-sale discount is offered on the subtotal net of line discounts; for example, a
-        // 100.00 subtotal with 10.00 in line discounts offers 90.00.
-        var subtotal = _builder.Subtotal - new Money(_builder.Lines.Sum(l => l.Discount?.AmountOff(l.LineSubtotal).MinorUnits ?? 0), _builder.Subtotal.Currency);
+        // The whole-sale discount is offered on the subtotal net of line discounts and of gift-card
+        // lines, which SaleBuilder leaves out of it; for example, a 100.00 subtotal with 10.00 in
+        // line discounts offers 90.00.
+        var subtotal = _builder.Subtotal - new Money(_builder.Lines.Sum(l => l.IsGiftCard ? l.LineSubtotal.MinorUnits : l.Discount?.AmountOff(l.LineSubtotal).MinorUnits ?? 0), _builder.Subtotal.Currency);
         var decision = AskDiscount("Discount the whole sale", subtotal, _builder.OrderDiscount != null);
         if (decision != null)
         {
             _builder.SetOrderDiscount(decision.Discount);
             // A null discount in the decision is audited as 0 minor units off.
-            AuditDiscount(decision.Discount, decision.Discount?.AmountOff(subtotal).MinorUnits ?? 0);
+            AuditDiscount(decision.Discount, decision.Discount?.AmountOff(subtotal).MinorUnits ?? 0, null);
             RefreshCart();
         }
     }

@@ -40,7 +40,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         switch (_discountPrompt.Ask(title, appliesTo, hasDiscount))
         {
             case DiscountChoice.Remove:
-                return new DiscountDecision(discount: null);
+                return new DiscountDecision(Discount: null);
             case DiscountChoice.Apply apply:
                 var requester = _session.CurrentEmployee;
                 EmployeeId? approver = requester?.Id;
@@ -85,7 +85,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             discount.ApprovedByEmployeeId,
             discount.Reason,
             amountOffMinor,
-            context: productId is { } id ? new Dictionary<string, object?> { ["productId"] = id.ToString() } : null);
+            details: productId is { } id ? new Dictionary<string, object?> { ["productId"] = id.ToString() } : null);
     }
 
     [RelayCommand]
@@ -141,7 +141,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         // before Clear erases them.
         if (!_builder.IsEmpty)
             _audit?.Record("sale.voided", _session.CurrentEmployee?.Id,
-                amountMinor: _builder.Total.MinorUnits, context: new Dictionary<string, object?> { ["lines"] = _builder.Lines.Count });
+                amountMinor: _builder.Total.MinorUnits, details: new Dictionary<string, object?> { ["lines"] = _builder.Lines.Count });
         _builder.Clear();
         RefreshCart();
     }
@@ -155,7 +155,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             return;
         _audit?.Record("line.voided", _session.CurrentEmployee?.Id,
             amountMinor: line.LineSubtotal.MinorUnits,
-            context: new Dictionary<string, object?> { ["productId"] = line.ProductId.ToString(), ["quantity"] = line.Quantity });
+            details: new Dictionary<string, object?> { ["productId"] = line.ProductId.ToString(), ["quantity"] = line.Quantity });
     }
 
     /// <summary>Writes the cart to the machine's own store after every change, so a power cut or restart loses nothing.</summary>
@@ -284,8 +284,12 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         if (priced is null || merchant is null)
             return false;
         _builder.Clear();
-        priced.RestoreInto(_builder, merchant.Id);
-        return true;
+        // A replay that fails or disagrees leaves a half-restored cart, so it is cleared again and
+        // the caller falls back to restoring line by line.
+        if (priced.RestoreInto(_builder, merchant.Id))
+            return true;
+        _builder.Clear();
+        return false;
     }
 
     // ---- payment entry point --------------------------------------------
@@ -369,11 +373,11 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         if (starting)
         {
             _session.SetTrainingMode(true);
-            _audit?.Record("training.started", operatorEmployee.Id, approverEmployeeId: approver);
+            _audit?.Record("training.started", operatorEmployee.Id, approvedBy: approver);
         }
         else
         {
-            _audit?.Record("training.ended", operatorEmployee.Id, approverEmployeeId: approver);
+            _audit?.Record("training.ended", operatorEmployee.Id, approvedBy: approver);
             _session.SetTrainingMode(false);
         }
         IsTrainingMode = starting;
@@ -448,7 +452,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             : prefix + " Enter a PIN to sign in.";
         // The session is locked rather than signed out, and the cart, exchange and held tenders
         // stay in memory. The cause tells the two audit records apart.
-        _audit?.Record("staff.signed_out", cashier.Id, context: new Dictionary<string, object?> { ["cause"] = inactivity ? "inactivity_lock" : "switch_user" });
+        _audit?.Record("staff.signed_out", cashier.Id, details: new Dictionary<string, object?> { ["cause"] = inactivity ? "inactivity_lock" : "switch_user" });
         _session.Lock(reason);
         _navigation.NavigateTo<LoginViewModel>();
     }
@@ -463,7 +467,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             if (_lockSettings is null || _entryPrompt is null)
                 return false;
             var role = _session.CurrentEmployee?.Role;
-            return role is not null && Application.Identity.EmployeePolicies.CanApproveDiscount(role);
+            return role is { } r && Application.Identity.EmployeePolicies.CanApproveDiscount(r);
         }
     }
 
@@ -476,10 +480,10 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         var entered = _entryPrompt!.Ask(new EntryRequest(
             "Lock the till when idle",
             $"Minutes without use before the till locks to the PIN pad, keeping the sale. 0 turns it off. Now: {_lockSettings!.Minutes}.",
-            RequireNumeric: false,
-            PriceLabel: "Price", Seed: null,
-            CategoryVisible: false, NoSaleVisible: false, DiscountVisible: true,
-            CodeLabel: "Minutes", CodeRequired: true, PrimaryButton: "Save",
+            AskAmount: false,
+            AmountLabel: "Price", Suggested: null,
+            AskReason: false, ReasonRequired: false, AskCode: true,
+            CodeLabel: "Minutes", CodeRequired: true, ConfirmText: "Save",
             Validate: r => int.TryParse(r.Code, out var m) && m is >= 0 and <= 240
                 ? null : $"Enter 0 to {240} minutes."));
         // The code is parsed again because the prompt returns raw text, and a cancelled prompt
@@ -560,12 +564,14 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
     {
         // Stock moved on this machine: pull fresh counts before the next scan.
         RequestCatalogReload();
-        Exchange = null;
-        Customer = null;
         // Held tenders are emptied here without ReleaseAllHeld. The builder is replaced by a new
-        // one with the stored tax rates and USD rather than cleared.
+        // one with the stored tax rates and USD rather than cleared. Both happen before the
+        // customer is cleared, whose change hook saves the current sale, so the paid sale is not
+        // written back.
         _held.Clear();
         _builder = new SaleBuilder(_taxRates, Currency.Usd);
+        Exchange = null;
+        Customer = null;
         RefreshCart();
     }
 }

@@ -34,8 +34,8 @@ public partial class SaleViewModel
             // 1.50 discount shows 8.50, and the discount column reads "−1.50" followed by " ·
             // reason" when a reason exists.
             Money discount = _builder.LineAmounts(line.Id).Discount;
-            // Gift card lines can't be removed or repriced from the row. The price button appears
-            // only on open-price lines.
+            // A gift card line's quantity can't be changed from the row. Only open-price lines can
+            // be renamed.
             Cart.Add(new CartLineDisplay(
                 line.Id,
                 line.ProductNameSnapshot,
@@ -44,8 +44,8 @@ public partial class SaleViewModel
                 FormatMoney(line.LineSubtotal - discount),
                 discount.MinorUnits > 0 ? $"−{discount}" + (line.Discount?.Reason is null ? "" : $" · {line.Discount.Reason}") : null,
                 PriceNote(line),
-                Removable: !line.IsGiftCard,
-                CanChangePrice: line.IsOpenPrice && !line.IsGiftCard));
+                CanChangeQuantity: !line.IsGiftCard,
+                CanRename: line.IsOpenPrice && !line.IsGiftCard));
         }
 
         SubtotalText = FormatMoney(_builder.Subtotal);
@@ -258,7 +258,7 @@ public partial class SaleViewModel
         if (result?.Amount is not { } amount || !open.Allows(amount.MinorUnits)) return;
 
         // A till-priced item always starts as one unit, marked open-price.
-        _builder.AddLine(item.Product, item.Variant, 1, amount, openPrice: true);
+        _builder.AddLine(item.Product, item.Variant, 1, amount, isOpenPrice: true);
         ScanMessage = null;
         RefreshCart();
     }
@@ -507,13 +507,13 @@ public partial class SaleViewModel
                 // open-price and the price is still inside its range.
                 if (line.OpenPrice && item.OpenPrice is { } open && line.UnitPriceMinor is { } openValue && open.Allows(openValue))
                 {
-                    restored = _builder.AddLine(item.Product, item.Variant, quantity, Money.Usd(openValue), openPrice: true);
+                    restored = _builder.AddLine(item.Product, item.Variant, quantity, Money.Usd(openValue), isOpenPrice: true);
                 }
                 else if (line.PriceOverride is { } priceOverride && line.UnitPriceMinor is { } overrideValue)
                 {
                     // The line is added at the saved price, then the override record is reattached
                     // so its original price and approver survive.
-                    restored = _builder.AddLine(item.Product, item.Variant, quantity, Money.Usd(overrideValue), openPrice: false);
+                    restored = _builder.AddLine(item.Product, item.Variant, quantity, Money.Usd(overrideValue), isOpenPrice: false);
                     _builder.SetUnitPrice(restored.Id, Money.Usd(overrideValue), priceOverride.To());
                 }
                 else
@@ -530,7 +530,7 @@ public partial class SaleViewModel
                     Money? keptPrice = keepSavedPrice && line.UnitPriceMinor is { } savedValue
                         ? Money.Usd(savedValue)
                         : null;
-                    restored = _builder.AddLine(item.Product, item.Variant, quantity, keptPrice, openPrice: false);
+                    restored = _builder.AddLine(item.Product, item.Variant, quantity, keptPrice, isOpenPrice: false);
                 }
 
                 // Renames are reapplied only to lines that came back as open-price.
@@ -557,7 +557,7 @@ public partial class SaleViewModel
     /// <summary>
     /// These are the display rows for the partial tenders held in `_held`.
     /// </summary>
-    public ObservableCollection<HeldTenderDisplay> HeldTenders { get; }
+    public ObservableCollection<HeldTenderDisplay> HeldTenders { get; } = new();
 
     /// <summary>What has been taken partway so far, oldest first. Read by the payment step.</summary>
     public IReadOnlyList<HeldTender> Held => _held;

@@ -11,9 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Belrorel.Pos.Client.Windows.Navigation;
 using Belrorel.Pos.Client.Windows.Sales;
 using Belrorel.Pos.Client.Windows.Sync;
-using Belrorel.Pos.Domain.DigitalGoods;
-using Belrorel.Pos.Domain.Items;
-using Belrorel.Pos.Domain.Lookups;
 using Belrorel.Pos.Domain.Sales;
 using Belrorel.Pos.Primitives;
 
@@ -43,12 +40,12 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             }
 
         var asked = _entryPrompt.Ask(new EntryRequest("Check a gift card",
-            "Scan or type the card number.", AskForAmount: false,
-            AmountLabel: "Price", SuggestedAmount: null, LooksUp: false,
-            WithCode: true, CodeLabel: "Card number", CodeMustBeLetters: true,
-            Confirm: "Check",
+            "Scan or type the card number.", AskAmount: false,
+            AmountLabel: "Price", Suggested: null, AskReason: false,
+            AskCode: true, CodeLabel: "Card number", CodeRequired: true,
+            ConfirmText: "Check",
             Validate: r => GiftCardCodes.Normalize(r.Code) is not null
-                ? null : "A gift card number is 8 to 32 letters and digits.", AgeCheck: null));
+                ? null : "A gift card number is 8 to 32 letters and digits.", SuggestedCode: null));
         // Normalizing again gives null when the prompt was cancelled, so that case ends here with
         // no message.
         var code = GiftCardCodes.Normalize(asked?.Code);
@@ -91,17 +88,17 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         // message.
         var due = AmountDue;
         var asked = _entryPrompt.Ask(new EntryRequest("Pay with a gift card",
-            $"Scan or type the card number. {due} is due.", AskForAmount: true,
-            AmountLabel: "Amount from the card", SuggestedAmount: due, LooksUp: false,
-            WithCode: true, CodeLabel: "Card number", CodeMustBeLetters: true,
-            Confirm: "Use card",
+            $"Scan or type the card number. {due} is due.", AskAmount: true,
+            AmountLabel: "Amount from the card", Suggested: due, AskReason: false,
+            AskCode: true, CodeLabel: "Card number", CodeRequired: true,
+            ConfirmText: "Use card",
             Validate: r =>
                 {
                 if (GiftCardCodes.Normalize(r.Code) is null)
                     return "A gift card number is 8 to 32 letters and digits.";
                 return r.Amount!.Value.MinorUnits > 0 ? null : "Enter how much to take from the card.";
                 },
-            AgeCheck: null));
+            SuggestedCode: null));
         // Ends silently if the cashier cancelled. The code is normalized again to get the form
         // sent to the server.
         if (asked?.Amount is not { } wanted || GiftCardCodes.Normalize(asked.Code) is not { } code)
@@ -207,9 +204,9 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         var suggested = Money.Usd(Math.Min(AmountDue.MinorUnits, credit.AvailableMinor));
         var asked = _entryPrompt.Ask(new EntryRequest("Pay with store credit",
             $"{customer.DisplayName} has {Money.Usd(credit.AvailableMinor)} of store credit. {AmountDue} is due.",
-            AskForAmount: true, AmountLabel: "Amount of store credit", SuggestedAmount: suggested,
-            LooksUp: false,
-            Confirm: "Use store credit",
+            AskAmount: true, AmountLabel: "Amount of store credit", Suggested: suggested,
+            AskReason: false,
+            ConfirmText: "Use store credit",
             Validate: r =>
                 {
                     // Accepted amounts run from one minor unit up to both the available credit and
@@ -221,7 +218,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
                     return r.Amount.Value.MinorUnits <= AmountDue.MinorUnits
                         ? null : $"Only {AmountDue} is due.";
                 },
-            AgeCheck: null));
+            SuggestedCode: null));
 
         if (asked?.Amount is not { } amount)
             return;

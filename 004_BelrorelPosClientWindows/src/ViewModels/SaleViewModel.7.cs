@@ -7,6 +7,7 @@
  * earlier ones, so a pending card's message always wins.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Belrorel.Pos.Client.Windows.Navigation;
 using Belrorel.Pos.Client.Windows.Sales;
@@ -18,6 +19,7 @@ namespace Belrorel.Pos.Client.Windows.ViewModels;
 public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
 {
     /// <summary>Puts the current sale aside as a parked sale so it can be resumed later.</summary>
+    [RelayCommand]
     private async Task ParkSaleAsync()
     {
         // Nothing is parked for an empty cart or when no employee is signed in, because the record
@@ -150,5 +152,5 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         }
     }
 
-    private sealed record DiscountDecision(SaleDiscount Discount);
+    private sealed record DiscountDecision(SaleDiscount? Discount);
 }

@@ -56,7 +56,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
     private readonly IVariantPrompt? _variantPrompt;
     private readonly TimeClock? _timeClock;
     private readonly ITillApi? _tillApi;
-    private readonly SyncStatus? _syncStatus;
+    private readonly Sync.SyncStatus? _syncStatus;
     private readonly InactivityLockSettings? _lockSettings;
     /// <summary>
     /// The working cart. ExchangeApplied, ExchangeExcess and AmountDue all read its Total, so they
@@ -232,6 +232,30 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
 
     public string TrainingButtonText => IsTrainingMode ? "End training" : "Training";
 
+    /// <summary>
+    /// Filters as the cashier types and clears any earlier scan feedback, so an old barcode message
+    /// does not stay on screen over the re-filtered list.
+    /// </summary>
+    partial void OnSearchTextChanged(string value)
+    {
+        ScanMessage = null;
+        ApplyFilter();
+    }
+
+    /// <summary>TrainingButtonText depends on IsTrainingMode, so it is raised here.</summary>
+    partial void OnIsTrainingModeChanged(bool value) => OnPropertyChanged(nameof(TrainingButtonText));
+
+    /// <summary>
+    /// The customer is saved with the current sale, CanPayStoreCredit is raised again because it
+    /// depends on the customer, and the customer's store credit loads without being awaited.
+    /// </summary>
+    partial void OnCustomerChanged(Domain.Customers.Customer? value)
+    {
+        SaveCurrentSale();
+        OnPropertyChanged(nameof(CanPayStoreCredit));
+        _ = LoadStoreCreditAsync();
+    }
+
     public bool HasCustomer => Customer is not null;
 
     public string CustomerText => Customer?.DisplayName ?? "Add customer";
@@ -288,7 +312,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         IEntryPrompt? entryPrompt = null,
         TimeClock? timeClock = null,
         ITillApi? tillApi = null,
-        SyncStatus? syncStatus = null,
+        Sync.SyncStatus? syncStatus = null,
         InactivityLockSettings? lockSettings = null,
         StoreReceiptTextStore? storeSettings = null,
         IVariantPrompt? variantPrompt = null)

@@ -27,10 +27,16 @@ namespace Belrorel.Pos.Client.Windows.Persistence.Migrations
                 name: "BundleComponent");
 
             migrationBuilder.DropTable(
+                name: "CashEventApprovals");
+
+            migrationBuilder.DropTable(
                 name: "CashEvents");
 
             migrationBuilder.DropTable(
                 name: "CatalogSyncCursor");
+
+            migrationBuilder.DropTable(
+                name: "CurrentSale");
 
             migrationBuilder.DropTable(
                 name: "CustomerAddress");
@@ -39,7 +45,19 @@ namespace Belrorel.Pos.Client.Windows.Persistence.Migrations
                 name: "CustomerTag");
 
             migrationBuilder.DropTable(
+                name: "ManualCardEntries");
+
+            migrationBuilder.DropTable(
+                name: "OpenPriceProducts");
+
+            migrationBuilder.DropTable(
                 name: "OutboxEntries");
+
+            migrationBuilder.DropTable(
+                name: "ParkedSales");
+
+            migrationBuilder.DropTable(
+                name: "PendingAuditEvents");
 
             migrationBuilder.DropTable(
                 name: "ProductBarcode");
@@ -48,16 +66,40 @@ namespace Belrorel.Pos.Client.Windows.Persistence.Migrations
                 name: "ProductImage");
 
             migrationBuilder.DropTable(
+                name: "RefundExtras");
+
+            migrationBuilder.DropTable(
                 name: "RefundLineItems");
 
             migrationBuilder.DropTable(
                 name: "RefundPayments");
 
             migrationBuilder.DropTable(
+                name: "SaleLineExtras");
+
+            migrationBuilder.DropTable(
+                name: "ShiftDenominationCounts");
+
+            migrationBuilder.DropTable(
+                name: "StockLevels");
+
+            migrationBuilder.DropTable(
                 name: "StoreCreditLedger");
 
             migrationBuilder.DropTable(
+                name: "StoredValuePayments");
+
+            migrationBuilder.DropTable(
                 name: "TaxClassRate");
+
+            migrationBuilder.DropTable(
+                name: "TillSettings");
+
+            migrationBuilder.DropTable(
+                name: "TimePunchRecords");
+
+            migrationBuilder.DropTable(
+                name: "TrainingCashEvents");
 
             migrationBuilder.DropTable(
                 name: "TransactionAdjustment");

@@ -315,6 +315,8 @@ internal sealed class EscPosBuilder
                 '€' => "EUR",
                 '£' => "GBP",
                 '×' => "x",
+                '•' => "*",
+                '·' => "-",
 
                 _ => "?",
             });

@@ -141,8 +141,8 @@ public static class EscPosReceiptFormatter
             b.Blank().Text("Reason: " + reason);
         }
 
-        // The Short template ends after the payments and reason, with no footer.
-        if (document.Template != ReceiptTemplate.Short)
+        // The Compact template ends after the payments and reason, with no footer.
+        if (document.Template != ReceiptTemplate.Compact)
         {
             WriteFooter(b, document.Footer);
         }

@@ -167,7 +167,7 @@ public static partial class EscPosReportFormatter
             Domain.Common.TenderType.Card => "Card",
             Domain.Common.TenderType.GiftCard => "Gift card",
             Domain.Common.TenderType.StoreCredit => "Store credit",
-            Domain.Common.TenderType.ExchangeCredit => "Exchange credit",
+            Domain.Common.TenderType.Exchange => "Exchange credit",
             Domain.Common.TenderType.Check => "Check",
             _ => tender.ToString()
         };
