@@ -23,7 +23,7 @@ public abstract record ActivationResult
 {
     /// <summary>
     /// The only activation case whose payload isn't text: it carries the terminal context and the
-    /// infrastructure layer's apply result together.
+    /// local apply result (ActivationApplyResult) together.
     /// </summary>
     public sealed record Success(
         TerminalContext Context,

@@ -1,8 +1,8 @@
 /*
  * Keeps the shell's printer light current. A background loop asks the printer service for the
  * status of the saved settings at start, then every minute or sooner when RequestCheck wakes it.
- * Every finished print job reports the status it learned, so the light follows a job at once; a
- * job that learned nothing asks for a check. Changed is raised only when the status differs.
+ * A refused print job shows the status that stopped it at once, and every finished job asks for a
+ * check. Changed is raised only when the status differs.
  */
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -62,22 +62,16 @@ public sealed class PrinterStatusMonitor : BackgroundService
         }
     }
 
-    public override void Dispose()
-    {
-        _printer.JobFinished -= OnJobFinished;
-        base.Dispose();
-    }
-
     private void OnJobFinished(object? sender, PrintResult result)
     {
-        if (result.Status is { } status)
+        // A refused job says at once what stopped it; a job that went through may not have asked
+        // (a drawer kick skips the status), so every job is followed by a check.
+        if (!result.IsSuccess && result.Status is { } status)
         {
             Publish(status);
         }
-        else
-        {
-            RequestCheck();
-        }
+
+        RequestCheck();
     }
 
     private void Publish(PrinterStatus status)

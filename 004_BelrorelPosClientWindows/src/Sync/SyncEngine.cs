@@ -70,6 +70,11 @@ public sealed class SyncEngine : BackgroundService
         {
             return;
         }
+        catch (Exception ex)
+        {
+            // Those rows wait for the next start; a fault here must not stop the host.
+            _logger.LogWarning(ex, "Outbox rows left in progress could not be reset");
+        }
 
         while (!stoppingToken.IsCancellationRequested)
         {

@@ -8,7 +8,6 @@ namespace Belrorel.Pos.Client.Windows.Printing.EscPos;
 /// <summary>Character sizes for <see cref="EscPosBuilder.Text"/>.</summary>
 internal static class EscPosSize
 {
-    public const byte Normal = EscPosCommands.StyleNormal;
     public const byte DoubleBoth = EscPosCommands.StyleDouble;
 }
 
@@ -21,7 +20,5 @@ internal static class EscPosEmphasis
 /// <summary>Justification for <see cref="EscPosBuilder.Align"/>.</summary>
 internal static class EscPosAlign
 {
-    public const byte Left = EscPosCommands.AlignLeft;
-    public const byte Center = EscPosCommands.AlignCenter;
     public const byte Right = EscPosCommands.AlignRight;
 }
