@@ -67,7 +67,7 @@ public sealed class RefundsApiClient(System.Net.Http.IHttpClientFactory httpClie
     /// Returns the body's string "error" and "detail" fields. A non-object root, non-string values
     /// or invalid JSON give nulls instead of throwing.
     /// </summary>
-    private static (string? Code, string? Detail) ParseError(string text)
+    internal static (string? Code, string? Detail) ParseError(string text)
     {
         try
         {

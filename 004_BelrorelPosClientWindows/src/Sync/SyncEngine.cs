@@ -224,7 +224,7 @@ public sealed class SyncEngine : BackgroundService
                 return Outcome.Synced;
             }
 
-            var (code, detail) = ParseError(await response.Content.ReadAsStringAsync(cancellationToken));
+            var (code, detail) = Refunds.RefundsApiClient.ParseError(await response.Content.ReadAsStringAsync(cancellationToken));
             var message = detail ?? $"HTTP {status}";
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
@@ -297,30 +297,5 @@ public sealed class SyncEngine : BackgroundService
             : deadLetters > 0 ? SyncIndicatorState.DeadLetter
             : pending > 0 ? SyncIndicatorState.Pending
             : SyncIndicatorState.OnlineSynced;
-    }
-
-    /// <summary>
-    /// Returns the body's string "error" and "detail" fields. A non-object root, non-string values
-    /// or invalid JSON give nulls instead of throwing.
-    /// </summary>
-    private static (string? Code, string? Detail) ParseError(string text)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(text);
-            if (document.RootElement.ValueKind != JsonValueKind.Object)
-            {
-                return (null, null);
-            }
-            var code = document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String
-                ? error.GetString() : null;
-            var detail = document.RootElement.TryGetProperty("detail", out var d) && d.ValueKind == JsonValueKind.String
-                ? d.GetString() : null;
-            return (code, detail);
-        }
-        catch (JsonException)
-        {
-            return (null, null);
-        }
     }
 }
