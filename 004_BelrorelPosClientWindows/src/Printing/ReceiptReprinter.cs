@@ -152,7 +152,8 @@ public sealed class ReceiptReprinter
             storeText: _storeText?.Current,
             manualEntries: whoPaid,
             lines: await SaleLineExtra.LoadForAsync(ctx, sale.Id, cancellationToken),
-            storedValue: await StoredValuePayment.LoadForAsync(ctx, sale.Id.ToString(), cancellationToken));
+            storedValue: await StoredValuePayment.LoadForAsync(ctx, sale.Id.ToString(), cancellationToken),
+            isReprint: true);
 
         // The audit entry is written whatever the print result, and it names the employee doing
         // the reprint, not the original cashier.
@@ -197,7 +198,8 @@ public sealed class ReceiptReprinter
             storeText: _storeText?.Current,
             reasonCode: extra?.ReasonCode,
             isTraining: extra?.IsTrainingMode ?? false,
-            storedValue: await StoredValuePayment.LoadForAsync(ctx, refund.Id.ToString(), cancellationToken));
+            storedValue: await StoredValuePayment.LoadForAsync(ctx, refund.Id.ToString(), cancellationToken),
+            isReprint: true);
 
         var result = await _printer.PrintReceiptAsync(document, cancellationToken: cancellationToken);
         _audit?.Record("receipt.reprinted", _session.CurrentEmployee?.Id,

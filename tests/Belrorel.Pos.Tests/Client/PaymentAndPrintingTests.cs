@@ -231,6 +231,7 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
         Assert.Equal($"Receipt #{delivery.ReceiptNumberText} reprinted.", result.Message);
         var job = await device.NextJobAsync();
         Assert.Contains("Receipt #" + delivery.ReceiptNumberText, Encoding.ASCII.GetString(job));
+        Assert.Contains("*** REPRINT ***", Encoding.ASCII.GetString(job));
         Assert.False(Contains(job, KickPin2));
     }
 
