@@ -3,8 +3,8 @@
  * PunchAsync builds a TimePunchRequest from the session's merchant, location and terminal. It then
  * writes a TimePunchRecord and a pending outbox entry with one SaveChangesAsync. LocalStatusAsync
  * replays the latest local record through StateAfter. StatusAsync asks the server only when an API
- * was supplied and HasQueuedPunchAsync finds no pending entry for that employee. OptionsFor, Label
- * and StateAfter give the screen its buttons and the state each punch leads to; ClockOut is
+ * was supplied and HasQueuedPunchAsync finds no undelivered entry for that employee. OptionsFor,
+ * Label and StateAfter give the screen its buttons and the state each punch leads to; ClockOut is
  * offered from a break as well as from ClockedIn.
  */
 using System.Linq.Expressions;
@@ -144,7 +144,7 @@ public sealed class TimeClock
     {
         // Computed first so every fallback below can return it.
         var local = await LocalStatusAsync(employeeId, cancellationToken);
-        // A pending punch means the server has not yet seen this employee's latest action, so its
+        // A queued punch means the server has not yet seen this employee's latest action, so its
         // answer could be behind local history.
         if (_api is null || await HasQueuedPunchAsync(employeeId, cancellationToken))
             return local;
@@ -243,7 +243,7 @@ public sealed class TimeClock
     }
 
     /// <summary>
-    /// Does this employee have a punch still pending in the outbox?
+    /// Does this employee have a punch in the outbox that has not reached the server yet?
     ///
     /// Keyed on the entity id like every other per-employee outbox decision
     /// in the till (#611) — entity_id is this employee's ULID bytes and
@@ -252,13 +252,14 @@ public sealed class TimeClock
     private async Task<bool> HasQueuedPunchAsync(EmployeeId employeeId, CancellationToken cancellationToken)
     {
         await using var db = _contextFactory();
-        // Same byte form that PunchAsync stores in EntityId. Only Pending entries count, so once
-        // an entry leaves Pending the server is asked again.
+        // Same byte form that PunchAsync stores in EntityId. An entry counts until it is Synced
+        // (or dead-lettered), as in every other outbox reader; after that the server is asked again.
         var bytes = employeeId.Value.ToByteArray();
         return await db.OutboxEntries.AnyAsync(
             e => e.EntityType == EntityType
                 && e.EntityId == bytes
-                && e.Status == OutboxStatus.Pending,
+                && e.Status != OutboxStatus.Synced
+                && e.Status != OutboxStatus.DeadLetter,
             cancellationToken);
     }
 }

@@ -311,8 +311,8 @@ public partial class CashEventViewModel : ObservableObject
         };
 
     /// <summary>
-    /// Only owners and shift managers may open the drawer on a No Sale without a second person.
+    /// Only owners and managers may open the drawer on a No Sale without a second person.
     /// </summary>
     internal static bool CanOpenDrawerAlone(EmployeeRole role) =>
-        role is EmployeeRole.Owner or EmployeeRole.ShiftLead;
+        role is EmployeeRole.Owner or EmployeeRole.Manager;
 }

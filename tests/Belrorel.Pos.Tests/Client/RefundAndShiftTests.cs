@@ -173,19 +173,29 @@ public sealed class RefundAndShiftTests : IAsyncLifetime
         Assert.Equal((2, 1), (printer.Opens, _approver.Asked));
         Assert.IsType<SaleViewModel>(_shell.CurrentViewModel);
 
-        // An owner opens it alone.
+        // An owner or a manager opens it alone.
         _session.SignIn(_owner);
         var alone = CashEvent(CashEventType.NoSale, printer);
         await alone.ConfirmCommand.ExecuteAsync(null);
         Assert.Null(alone.ErrorMessage);
         Assert.Equal((3, 1), (printer.Opens, _approver.Asked));
-
         await using var db = Db();
+        var manager = new Employee
+        {
+            Id = EmployeeId.New(), MerchantId = _owner.MerchantId, DisplayName = "Manager", Role = EmployeeRole.Manager,
+            PinHash = _owner.PinHash, PinSalt = _owner.PinSalt, CreatedAt = DateTimeOffset.UtcNow,
+        };
+        db.Employees.Add(manager);
+        await db.SaveChangesAsync();
+        _session.SignIn(manager);
+        await CashEvent(CashEventType.NoSale, printer).ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal((4, 1), (printer.Opens, _approver.Asked));
+
         var noSales = await db.CashEvents.Where(e => e.EventType == CashEventType.NoSale).ToListAsync();
-        Assert.Equal(2, noSales.Count);
+        Assert.Equal(3, noSales.Count);
         Assert.All(noSales, e => Assert.Equal(0, e.Amount.MinorUnits));
         var report = await new ShiftService(db, _session).BuildXReportAsync(_session.CurrentShift!);
-        Assert.Equal((2, Usd(10000)), (report.NoSaleCount, report.Cash.ExpectedClosing));
+        Assert.Equal((3, Usd(10000)), (report.NoSaleCount, report.Cash.ExpectedClosing));
     }
 
     [Fact]
@@ -204,14 +214,15 @@ public sealed class RefundAndShiftTests : IAsyncLifetime
         _session.SetTrainingMode(false);
 
         ZReport? z = null;
-        var close = new CloseShiftViewModel(service, _session, _navigation, r => new ZReportViewModel(z = r, _navigation))
-        {
-            CountByDenomination = false,
-        };
+        var close = new CloseShiftViewModel(service, _session, _navigation, r => new ZReportViewModel(z = r, _navigation));
         await close.InitializeAsync();
         // 100.00 + 30.00 cash sales − 10.00 cash refund + 5.00 in − 2.00 out − 10.00 dropped.
         Assert.Equal(Usd(11300).ToString(), close.ExpectedText);
-        close.CountedText = "112.50";
+        // Counted: 5 × $20 + 1 × $10 + 10 × 25¢ = 112.50.
+        close.Count.Rows.Single(r => r.Denomination.ValueMinor == 2000).CountText = "5";
+        close.Count.Rows.Single(r => r.Denomination.ValueMinor == 1000).CountText = "1";
+        close.Count.Rows.Single(r => r.Denomination.ValueMinor == 25).CountText = "10";
+        Assert.Equal("112.50", close.CountedText);
         Assert.Equal((Usd(-50).ToString(), "Short"), (close.VarianceText, close.VarianceLabel));
 
         await close.CloseCommand.ExecuteAsync(null);
@@ -224,6 +235,9 @@ public sealed class RefundAndShiftTests : IAsyncLifetime
         Assert.Equal(_cashier.Id, z.ClosedByEmployeeId);
         var screen = Assert.IsType<ZReportViewModel>(_shell.CurrentViewModel);
         Assert.NotEqual("—", screen.ClosedAtText);
+        var printed = Encoding.ASCII.GetString(EscPosReportFormatter.FormatShiftReport(z, ShiftReportKind.Z,
+            new PrintHeader { StoreName = "Store", LocationName = "Main", TerminalName = "Till 1" }));
+        Assert.Contains("10 x 25c coin", printed);
         Assert.Null(_session.CurrentShift);
 
         await using var db = Db();

@@ -304,7 +304,9 @@ public sealed class StartAndStaffTests : IAsyncLifetime
         await SeedAsync();
         await using var db = Db();
         var login = new LoginViewModel(new PinAuthenticator(db), _session, null!, new ShiftService(db, _session), Activation(),
-            new ManagerOverrideService(() => throw new InvalidOperationException()), timeClock: new TimeClock(Db, _session));
+            new ManagerOverrideService(() => throw new InvalidOperationException()), timeClock: new TimeClock(Db, _session, new TillApiClient(_server)));
+        // The server has not seen the punch yet.
+        _server.Answer = _ => Json(HttpStatusCode.OK, new TimePunchStatus(WellKnownIds.DemoCashier.ToString(), "clocked_out", null, null));
 
         login.Pin = ClientSeedData.CashierPin;
         await login.TimeClockCommand.ExecuteAsync(null);
@@ -326,6 +328,14 @@ public sealed class StartAndStaffTests : IAsyncLifetime
         await login.TimeClockCommand.ExecuteAsync(null);
         Assert.Equal([PunchType.BreakStart, PunchType.ClockOut], login.PunchOptions.Select(o => o.Type));
         Assert.StartsWith("Demo Cashier is clocked in since", login.ClockStatusText);
+
+        // A send that failed and waits for its retry still counts as queued: local history answers.
+        row.Status = OutboxStatus.Failed;
+        await db.SaveChangesAsync();
+        login.Pin = ClientSeedData.CashierPin;
+        await login.TimeClockCommand.ExecuteAsync(null);
+        Assert.Equal([PunchType.BreakStart, PunchType.ClockOut], login.PunchOptions.Select(o => o.Type));
+        Assert.Single(_server.Requests); // only the first look-up, before any punch
     }
 
     private static async Task<List<string>> TablesAsync(ClientDbContext db) =>

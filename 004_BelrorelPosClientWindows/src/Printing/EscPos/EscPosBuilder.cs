@@ -317,6 +317,7 @@ internal sealed class EscPosBuilder
                 '×' => "x",
                 '•' => "*",
                 '·' => "-",
+                '¢' => "c",
 
                 _ => "?",
             });
