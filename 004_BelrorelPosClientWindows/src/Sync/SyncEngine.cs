@@ -207,7 +207,9 @@ public sealed class SyncEngine : BackgroundService
         }
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {
-            RetryLater(entry, null, ex.Message);
+            entry.LastErrorCode = null;
+            entry.LastError = ex.Message;
+            RetryLater(entry);
             return Outcome.Offline;
         }
 
@@ -225,33 +227,30 @@ public sealed class SyncEngine : BackgroundService
             }
 
             var (code, detail) = Refunds.RefundsApiClient.ParseError(await response.Content.ReadAsStringAsync(cancellationToken));
-            var message = detail ?? $"HTTP {status}";
+            entry.LastErrorCode = code;
+            entry.LastError = detail ?? $"HTTP {status}";
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
                 // Not the row's fault: it waits, untouched, for a credential or subscription fix.
                 entry.Status = OutboxStatus.Pending;
-                entry.LastErrorCode = code;
-                entry.LastError = message;
                 return Outcome.Unauthorized;
             }
             if (status >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
                 || code == "request_in_progress")
             {
-                RetryLater(entry, code, message);
+                RetryLater(entry);
                 return Outcome.Retry;
             }
 
             // Retrying won't help: the server has judged this body.
             entry.Status = OutboxStatus.DeadLetter;
-            entry.LastErrorCode = code;
-            entry.LastError = message;
             _logger.LogWarning("Outbox entry {Id} ({EntityType}) refused: HTTP {Status} {Code}", entry.Id, entry.EntityType, status, code);
             return Outcome.DeadLetter;
         }
     }
 
-    /// <summary>Failed, due again after 5 s, 10 s, 20 s … up to 15 minutes.</summary>
-    private static void RetryLater(OutboxEntry entry, string? code, string message)
+    /// <summary>Failed, due again after 5 s, 10 s, 20 s … up to 15 minutes; the caller has set the error.</summary>
+    private static void RetryLater(OutboxEntry entry)
     {
         entry.ServerErrorCount++;
         var delay = TimeSpan.FromTicks(Math.Min(
@@ -259,8 +258,6 @@ public sealed class SyncEngine : BackgroundService
             MaxRetry.Ticks));
         entry.Status = OutboxStatus.Failed;
         entry.NextAttemptAt = DateTimeOffset.UtcNow + delay;
-        entry.LastErrorCode = code;
-        entry.LastError = message;
     }
 
     /// <summary>True when the server answers its health probe at all.</summary>

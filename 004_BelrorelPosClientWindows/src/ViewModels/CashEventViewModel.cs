@@ -311,8 +311,9 @@ public partial class CashEventViewModel : ObservableObject
         };
 
     /// <summary>
-    /// Only owners and managers may open the drawer on a No Sale without a second person.
+    /// Only owners and managers may open the drawer on a No Sale without a second person, as
+    /// <see cref="Application.Identity.EmployeePolicies.CanNoSaleWithoutApproval"/> decides.
     /// </summary>
     internal static bool CanOpenDrawerAlone(EmployeeRole role) =>
-        role is EmployeeRole.Owner or EmployeeRole.Manager;
+        Application.Identity.EmployeePolicies.CanNoSaleWithoutApproval(role);
 }

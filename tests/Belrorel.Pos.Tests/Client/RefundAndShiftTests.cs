@@ -235,8 +235,7 @@ public sealed class RefundAndShiftTests : IAsyncLifetime
         Assert.Equal(_cashier.Id, z.ClosedByEmployeeId);
         var screen = Assert.IsType<ZReportViewModel>(_shell.CurrentViewModel);
         Assert.NotEqual("—", screen.ClosedAtText);
-        var printed = Encoding.ASCII.GetString(EscPosReportFormatter.FormatShiftReport(z, ShiftReportKind.Z,
-            new PrintHeader { StoreName = "Store", LocationName = "Main", TerminalName = "Till 1" }));
+        var printed = Encoding.ASCII.GetString(EscPosReportFormatter.FormatShiftReport(z, ShiftReportKind.Z, PrintHeaders.From(_session)));
         Assert.Contains("10 x 25c coin", printed);
         Assert.Null(_session.CurrentShift);
 
