@@ -236,11 +236,14 @@ public partial class App : System.Windows.Application
     /// The host is stopped and disposed before the mutex handle is released, so a new launch is
     /// still refused while background services are shutting down.
     /// </summary>
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         if (_host is not null)
         {
-            await _host.StopAsync();
+            // Blocks until the hosted services have stopped. Running the stop on the thread pool
+            // keeps their continuations off the UI thread that is waiting here.
+            IHost host = _host;
+            Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
             _host.Dispose();
         }
         _singleInstance?.Dispose();
