@@ -90,9 +90,10 @@ internal sealed class EscPosBuilder
     /// <summary>Label on the left, figure on the right — the shape of every receipt total.</summary>
     public EscPosBuilder TwoColumn(string left, string right, byte style = EscPosCommands.StyleNormal)
     {
-        // The style is applied to each line, but the layout always uses the full Columns, even for
-        // a double-width style.
-        foreach (var line in TwoColumnLines(ToAscii(left), ToAscii(right ?? string.Empty), Columns))
+        // The style is applied to each line, and a double-width style lays the line out on half
+        // the Columns, since each character takes two.
+        var width = (style & EscPosCommands.StyleDoubleWidth) != 0 ? Columns / 2 : Columns;
+        foreach (var line in TwoColumnLines(ToAscii(left), ToAscii(right ?? string.Empty), width))
         {
             WriteLine(line, style);
         }
