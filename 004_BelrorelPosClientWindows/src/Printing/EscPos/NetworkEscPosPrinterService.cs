@@ -383,15 +383,23 @@ public sealed class NetworkEscPosPrinterService : IEscPosTransport
             () => socket.Poll(microseconds, SelectMode.SelectRead), cancellationToken);
         // Poll also reports readable when the peer has closed, so Available == 0 tells a hang-up
         // apart from a real reply.
-        if (!replied || socket.Available == 0)
+        if (!replied)
         {
             return null;
+        }
+
+        if (socket.Available == 0)
+        {
+            throw new PrinterException(
+                $"The printer at {DisplayName} dropped the connection. Retry.", PrinterState.Offline);
         }
 
         var buffer = new byte[1];
         if (socket.Receive(buffer) == 0)
         {
-            return null; // printer hung up — treat as a dead connection, not a status
+            // printer hung up — treat as a dead connection, not a status
+            throw new PrinterException(
+                $"The printer at {DisplayName} dropped the connection. Retry.", PrinterState.Offline);
         }
 
         // Required bits: fixed 0x12 pattern. Anything else isn't a DLE EOT
