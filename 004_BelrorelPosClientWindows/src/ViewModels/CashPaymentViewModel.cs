@@ -305,8 +305,10 @@ public partial class CashPaymentViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Any failure while building or saving ends here. The finally block clears IsBusy so
-            // the cashier can try again.
+            // Any failure while building or saving ends here. Whatever this attempt added to the
+            // context is dropped, so a retry does not save it twice, and the finally block clears
+            // IsBusy so the cashier can try again.
+            _context.ChangeTracker.Clear();
             ErrorMessage = $"Could not complete sale: {ex.Message}";
         }
         finally
