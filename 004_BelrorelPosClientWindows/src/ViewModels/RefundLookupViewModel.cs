@@ -44,6 +44,8 @@ public partial class RefundLookupViewModel : ObservableObject, IActivatable
     /// </summary>
     private readonly Func<Transaction, RefundBuildingViewModel> _buildingFactory;
     private readonly ILogger<RefundLookupViewModel>? _logger;
+    /// <summary>The recent-sales load started by the last activation; awaited before an open queries the context.</summary>
+    private Task _recentLoad = Task.CompletedTask;
     [ObservableProperty] private string _receiptNumberText = string.Empty;
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private bool _isBusy;
@@ -79,9 +81,9 @@ public partial class RefundLookupViewModel : ObservableObject, IActivatable
     /// </summary>
     public void OnActivated()
     {
-        // The returned task is discarded, so the page shows at once without waiting for the list.
+        // The returned task is kept but not awaited here, so the page shows at once without waiting for the list.
         // LoadRecentSalesAsync catches its own errors and reports them through RecentSalesNote.
-        _ = LoadRecentSalesAsync();
+        _recentLoad = LoadRecentSalesAsync();
     }
 
     /// <summary>Lists this terminal's recent completed sales, so a refund can start from the sale
@@ -227,11 +229,12 @@ public partial class RefundLookupViewModel : ObservableObject, IActivatable
             return;
         }
 
-        // Assumes a signed-in merchant. The query matches the receipt number within the merchant,
-        // and OpenAsync checks training mode and status afterwards.
+        // Assumes a signed-in merchant and terminal. The query matches the receipt number within the
+        // merchant and terminal, and OpenAsync checks training mode and status afterwards.
         var merchantId = _session.CurrentMerchant!.Id;
+        var terminalId = _session.CurrentTerminal!.Id;
         await OpenAsync(
-            t => t.MerchantId == merchantId && t.ReceiptNumber == receipt,
+            t => t.MerchantId == merchantId && t.TerminalId == terminalId && t.ReceiptNumber == receipt,
             $"No sale on this terminal has receipt #{ReceiptNumbers.Format(receipt)}. A sale can only be refunded at the terminal that rang it up.");
     }
 
@@ -264,6 +267,7 @@ public partial class RefundLookupViewModel : ObservableObject, IActivatable
         IsBusy = true;
         try
         {
+            await _recentLoad;
             // Lines, payments and customer are included because the refund page is built from this
             // single untracked object.
             var original = await _context.Transactions.AsNoTracking()
