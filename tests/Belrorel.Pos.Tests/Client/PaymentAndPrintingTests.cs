@@ -31,6 +31,7 @@ using Belrorel.Pos.Primitives;
 using Belrorel.Pos.Primitives.Ids;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using SyncStatus = Belrorel.Pos.Client.Windows.Sync.SyncStatus;
@@ -58,6 +59,13 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
 
     private ClientDbContext Db() =>
         new(new DbContextOptionsBuilder<ClientDbContext>().UseSqlite($"Data Source={DbPath}").Options);
+
+    /// <summary>How many saves of the cash screen fail, as on a full disk, before one goes through.</summary>
+    private int _failedCashSaves;
+
+    private ClientDbContext CashDb() =>
+        new(new DbContextOptionsBuilder<ClientDbContext>().UseSqlite($"Data Source={DbPath}")
+            .AddInterceptors(new FailedCashSave(this)).Options);
 
     public async Task InitializeAsync()
     {
@@ -130,7 +138,7 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
             sale, Db(), _session, _navigation, new PaymentsApiClient(_payments),
             (s, t) => Delivery(s, t, printer), cash, new CurrentSaleStore(Db, Guid.NewGuid()));
         var vm = new SaleViewModel(Db(), taxRates, _session, _navigation,
-            sale => new CashPaymentViewModel(sale, Db(), _session, _navigation, (s, t) => Delivery(s, t, printer), card),
+            sale => new CashPaymentViewModel(sale, CashDb(), _session, _navigation, (s, t) => Delivery(s, t, printer), card),
             sale => card(sale, null), _ => null!, terminal: _terminal);
         _owned.Add(vm);
         vm.OnActivated();
@@ -145,23 +153,36 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
         return vm;
     }
 
-    /// <summary>Rings up two coffees and pays 10.00 cash; returns the receipt step.</summary>
-    private async Task<ReceiptDeliveryViewModel> CashSaleAsync(IPrinterService printer)
+    /// <summary>
+    /// Rings up two coffees and pays 10.00 cash, pressing Complete again after a failed save;
+    /// returns the receipt step.
+    /// </summary>
+    private async Task<ReceiptDeliveryViewModel> CashSaleAsync(IPrinterService printer, bool firstSaveFails = false)
     {
         var sale = await RingUpAsync(printer);
         sale.PayCashCommand.Execute(null);
         var cash = Assert.IsType<CashPaymentViewModel>(_shell.CurrentViewModel);
         cash.TenderedText = "10.00";
         Assert.Equal("$3.00", cash.ChangeText);
+        if (firstSaveFails)
+        {
+            _failedCashSaves = 1;
+            await cash.CompleteCommand.ExecuteAsync(null);
+            Assert.StartsWith("Could not complete sale", cash.ErrorMessage);
+        }
         await cash.CompleteCommand.ExecuteAsync(null);
-        Assert.Null(cash.ErrorMessage);
+        if (!firstSaveFails)
+        {
+            Assert.Null(cash.ErrorMessage);
+        }
         return Assert.IsType<ReceiptDeliveryViewModel>(_shell.CurrentViewModel);
     }
 
     [Fact]
     public async Task A_cash_sale_records_the_sale_its_change_the_outbox_row_and_the_stock_move()
     {
-        await CashSaleAsync(Printer(null).Printer);
+        // The retry after a failed save records the sale once.
+        await CashSaleAsync(Printer(null).Printer, firstSaveFails: true);
 
         await using var db = Db();
         var sale = await db.Transactions.Include(t => t.Payments).SingleAsync();
@@ -273,6 +294,12 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
         Assert.Equal([PrinterState.NoPaper], changes);
         var shell = Shell(monitor);
         Assert.Equal(("Out of paper", "#E53935"), (shell.PrinterStatusText, shell.PrinterStatusColor));
+
+        // A printer that hangs up when asked for its status printed nothing.
+        using var dropping = new FakePrinter { HangsUp = true };
+        var lost = await Printer(dropping.Port).Printer.PrintReceiptAsync(Document(null));
+        Assert.Equal((false, PrinterState.Offline), (lost.IsSuccess, lost.Status?.State));
+        Assert.Contains("dropped the connection", lost.ErrorMessage);
     }
 
     [Fact]
@@ -455,6 +482,9 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
 
         public byte PaperStatus { get; init; } = 0x12;
 
+        /// <summary>Closes the connection at the first status request instead of answering it.</summary>
+        public bool HangsUp { get; init; }
+
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         public async Task<byte[]> NextJobAsync()
@@ -481,6 +511,7 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
                     if (job.Count == 0 && pending[0] == 0x10)
                     {
                         if (pending.Count < 3) break;
+                        if (HangsUp) return;
                         await stream.WriteAsync(new[] { pending[2] == 4 ? PaperStatus : (byte)0x12 });
                         pending.RemoveRange(0, 3);
                         continue;
@@ -495,6 +526,13 @@ public sealed class PaymentAndPrintingTests : IAsyncLifetime
                 await _jobs.Writer.WriteAsync(job.ToArray());
             }
         }
+    }
+
+    private sealed class FailedCashSave(PaymentAndPrintingTests owner) : SaveChangesInterceptor
+    {
+        public override ValueTask<InterceptionResult<int>> SavingChangesAsync(
+            DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default) =>
+            owner._failedCashSaves-- > 0 ? throw new DbUpdateException("disk full") : ValueTask.FromResult(result);
     }
 
     /// <summary>
