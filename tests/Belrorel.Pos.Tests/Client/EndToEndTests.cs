@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Belrorel.Pos.Tests.Client;
 
-// Jobs 2, 27, 28 end to end: the till's own sign-in, activation, catalog pull and outbox push against the
+// End to end: the till's own sign-in, activation, catalog pull and outbox push against the
 // stand-in POS server (stubs/PosServer), hosted here on 127.0.0.1 over HTTPS with a throwaway certificate
 // that only this test's HTTP handlers trust.
 public sealed class EndToEndTests : IAsyncLifetime

@@ -1,5 +1,5 @@
 /*
- * Paying and printing (jobs 19-23) through the till's own screens and services on a migrated
+ * Paying and printing through the till's own screens and services on a migrated
  * client.db: cash with change, card through a fake payments server (declined, then approved as the
  * card half of a split), the receipt step against a TcpListener printer on 127.0.0.1, the file
  * fallback, a refused job, reprint, and the printer settings page with its status light.

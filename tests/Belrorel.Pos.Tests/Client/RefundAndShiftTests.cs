@@ -1,5 +1,5 @@
 /*
- * Shifts, cash events and refunds (jobs 10, 24, 25, 26) through the till's own view models and
+ * Shifts, cash events and refunds through the till's own view models and
  * ShiftService on a client.db made by ClientDatabaseInitializer. Approvals, the drawer and the
  * refunds server are answered by the test: an IManagerApproval, an IPrinterService and a fake
  * HTTP handler behind the real RefundsApiClient. No System.Windows path runs.

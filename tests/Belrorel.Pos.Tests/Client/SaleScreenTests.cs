@@ -1,5 +1,5 @@
 /*
- * The sale screen (jobs 11-18) through SaleViewModel with the till's own database file, stores,
+ * The sale screen through SaleViewModel with the till's own database file, stores,
  * audit log, PIN check and dialog view models. The prompts are answered by the test through those
  * dialog view models, so no System.Windows path runs; the till API is the real client over a fake
  * HTTP handler.

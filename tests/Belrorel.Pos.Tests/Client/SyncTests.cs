@@ -1,5 +1,5 @@
 /*
- * The till's background sync (jobs 27-29) through its own classes on a temporary client.db made by
+ * The till's background sync through its own classes on a temporary client.db made by
  * ClientDatabaseInitializer: SyncEngine drains the outbox, CatalogSyncService pulls the catalogue
  * and stock, and TillApiClient holds stored value. The server is a fake HttpMessageHandler behind
  * IHttpClientFactory, reached through the real TerminalCredentialHandler.

@@ -1,5 +1,5 @@
 /*
- * Every screen the till navigates to has its view (job 9): NavigationService only sets
+ * Every screen the till navigates to has its view: NavigationService only sets
  * MainViewModel.CurrentViewModel, so App.xaml must hold one implicit DataTemplate per screen view
  * model, naming a UserControl under Views/. WPF cannot load XAML here, so it is read as XML.
  */

@@ -17,7 +17,7 @@ using InventoryRow = Belrorel.Pos.Domain.Inventory.Inventory;
 
 namespace Belrorel.Pos.Tests.Infrastructure;
 
-// Jobs 34-38: AddInfrastructure, the PostgreSQL migrations, InventoryAdjuster, DbErrorClassifier and the
+// AddInfrastructure, the PostgreSQL migrations, InventoryAdjuster, DbErrorClassifier and the
 // storage conventions, all against a real PostgreSQL (POS_TEST_PG, set by test.sh). Each test makes its own database.
 public class InfrastructureTests
 {

@@ -3,7 +3,7 @@ using Belrorel.Pos.Domain.Common;
 
 namespace Belrorel.Pos.Tests.Libraries;
 
-// Job 33: PIN hash and verify, PIN policy, role policies.
+// PIN hash and verify, PIN policy, role policies.
 public class IdentityPolicyTests
 {
     [Fact]

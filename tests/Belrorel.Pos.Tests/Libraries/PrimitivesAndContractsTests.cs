@@ -5,7 +5,7 @@ using Belrorel.Pos.Primitives.Ids;
 
 namespace Belrorel.Pos.Tests.Libraries;
 
-// Job 30: money and ids (006), and the wire shape of the sync contracts (005).
+// Money and ids (006), and the wire shape of the sync contracts (005).
 public class PrimitivesAndContractsTests
 {
     private static readonly Currency Eur = Currency.FromIso("eur");

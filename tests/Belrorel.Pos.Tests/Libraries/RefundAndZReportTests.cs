@@ -9,7 +9,7 @@ using Belrorel.Pos.Primitives.Ids;
 
 namespace Belrorel.Pos.Tests.Libraries;
 
-// Job 32: refund caps and pro-rating, and the Z report.
+// Refund caps and pro-rating, and the Z report.
 public class RefundAndZReportTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Belrorel.Pos.Primitives.Ids;
 
 namespace Belrorel.Pos.Tests.Libraries;
 
-// Job 31: sale pricing with line and order discounts, tax calculation and allocation.
+// Sale pricing with line and order discounts, tax calculation and allocation.
 public class SaleTests
 {
     [Fact]
