@@ -30,8 +30,7 @@ public class Location
     public string TimeZone { get; set; } = "America/New_York";
     public string? LogoUrl { get; set; }
 
-    // 'updated_at' is the column catalog pull decisions key off (doc 3G F-16; pre-F2 the DDL
-    // had no updated_at here — F2 brings the DDL in line with the rule's own 3A.2 list).
+    // 'updated_at' is the column catalog pull decisions key off (doc 3G).
     public required DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
 

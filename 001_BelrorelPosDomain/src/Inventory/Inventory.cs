@@ -21,7 +21,7 @@ public class Inventory
     /// <summary>May go negative (responsible system; doc 5F.8c) — mutations set it directly, no max(0,..) floor.</summary>
     public int QuantityOnHand { get; set; }
 
-    /// <summary>Incremented/decremented by open train_session transactions (doc 5B.14, F-17).</summary>
+    /// <summary>Incremented/decremented by open train_session transactions (doc 5B.14).</summary>
     public int QuantityReserved { get; set; }
 
     /// <summary>
@@ -31,6 +31,6 @@ public class Inventory
     public DateTimeOffset? LastCountedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
 
-    /// <summary>postgres xmin — concurrency bookkeeping only, not a domain column (doc 6 §8 rule 6, F1-002). Never set by code; the host infrastructure project maps it as the concurrency token.</summary>
+    /// <summary>postgres xmin — concurrency bookkeeping only, not a domain column (doc 6 §8 rule 6). Never set by code; the host infrastructure project maps it as the concurrency token.</summary>
     public byte[] RowVersion { get; set; } = null!;
 }

@@ -54,7 +54,7 @@ public class Refund
     public required IdempotencyKey IdempotencyKey { get; init; }
     public string? BooksOnlineJournalEntryId { get; set; }
 
-    /// <summary>Per-row sync coordination (doc 6 §8 rule 4). Populated here per F1-010 (old DbContext left it in-memory only).</summary>
+    /// <summary>Per-row sync coordination (doc 6 §8 rule 4).</summary>
     public SyncStatus SyncStatus { get; set; }
 
     // Navigation

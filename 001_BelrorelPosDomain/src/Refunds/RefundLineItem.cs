@@ -17,7 +17,7 @@ public class RefundLineItem
     /// <summary>
     /// Null for returns without a receipt; populated when the refund pulled this line off a receipt.
     /// ON DELETE SET NULL with a CHECK because refund_line_items is a compensating obligation (doc 5C.4) —
-    /// erasure redacts the link rather than deleting the obligation (doc 5C.10, F1-012).
+    /// erasure redacts the link rather than deleting the obligation (doc 5C.10).
     /// </summary>
     public TransactionLineItemId? OriginalLineItemId { get; init; }
 

@@ -21,7 +21,7 @@ public class RefundPayment
     /// <summary>
     /// When the return pulled tenders off a receipt, preferred to match transaction_payments.tender_type — the sync push
     /// reconciles a refund tender against the original transaction's tender by this value, not by
-    /// original_payment_id alone (doc 3A.5 idempotency, F1-012).
+    /// original_payment_id alone (doc 3A.5 idempotency).
     /// </summary>
     public required TenderType TenderType { get; init; }
 

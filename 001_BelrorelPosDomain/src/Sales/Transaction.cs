@@ -62,8 +62,7 @@ public class Transaction
     public string? BooksOnlineJournalEntryId { get; set; }
 
     /// <summary>
-    /// Per-row sync coordination (doc 6 §8 rule 4). Populated here per F1-010 — the old
-    /// drifted DbContext left it an in-memory-only property; F2 maps the column.
+    /// Per-row sync coordination (doc 6 §8 rule 4), mapped to a column.
     /// </summary>
     public SyncStatus SyncStatus { get; set; }
 

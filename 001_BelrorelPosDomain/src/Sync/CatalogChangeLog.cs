@@ -8,9 +8,9 @@ using Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Domain.Sync;
 
 /// <summary>
-/// Doc 3A.1 / F1-014: one append-only row per catalog mutation. The sync-pull feed IS a read
+/// Doc 3A.1: one append-only row per catalog mutation. The sync-pull feed IS a read
 /// of this table; backend/sync-pull-reliability.md carries the hardened design. The table is
-/// declared nondurable and owns its own lifecycle (doc 3A §5 'sync' / 3G F-2) — there is no
+/// declared nondurable and owns its own lifecycle (doc 3A §5 'sync') — there is no
 /// tombstone here (the old drifted DbContext's CatalogChangeLog.Catalog_DeletedMarker);
 /// deletions of versioned rows are hard-deletes and stay in the log like any other change.
 /// </summary>

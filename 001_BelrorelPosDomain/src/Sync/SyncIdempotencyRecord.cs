@@ -10,7 +10,7 @@ using Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Domain.Sync;
 
 /// <summary>
-/// Doc 3A §3.15 / F1-016: sync-push per-operation dedup. Replay returns the stored response
+/// Doc 3A §3.15: sync-push per-operation dedup. Replay returns the stored response
 /// verbatim; same key + different body is HTTP 409. FINANCIAL; nondurable; purged on expires_at.
 /// Uses the enveloped idempotency_keys table — some other keyed tables (sync_conflicts.key,
 /// train_session_keys.key, exchange_rates.effective_at) are bare uuid PKs with no dedup

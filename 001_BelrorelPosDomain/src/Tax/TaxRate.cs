@@ -24,7 +24,7 @@ public class TaxRate
     public DateTimeOffset? EffectiveUntil { get; set; }
     public string? BooksOnlineTaxRateId { get; set; }   // filled after a completed tax-rate round trip (doc 5D.7)
 
-    // 'updated_at' is the column catalog pull decisions key off (doc 3G F-16).
+    // 'updated_at' is the column catalog pull decisions key off (doc 3G).
     public required DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
 

@@ -130,7 +130,7 @@ public sealed class SaleBuilder
             throw new ArgumentOutOfRangeException(nameof(unitPrice), "A price can't be negative.");
 
         // Sellable price resolved, unchallenged: the minimum-price guard is an
-        // override (ADR-0013), so it belongs a layer up where approval is asked.
+        // override, so it belongs a layer up where approval is asked.
         var price = unitPrice ?? variant.PriceOverride ?? product.BasePrice;
         // The price is chosen in this order: the explicit unitPrice, then the variant's override,
         // then the product's base price.
@@ -205,7 +205,7 @@ public sealed class SaleBuilder
         {
             Id = TransactionLineItemId.New(),
 
-            // No product: the card isn't one (ADR-0015). Variant markers only.
+            // No product: the card isn't one. Variant markers only.
             ProductId = GiftCardLines.ProductId,
             VariantId = GiftCardLines.VariantId,
 
@@ -213,7 +213,7 @@ public sealed class SaleBuilder
             ProductNameSnapshot = "Gift card",
             VariantSkuSnapshot = "GIFT-CARD",
 
-            // Exempt (ADR-0023): no class snapshot, so nothing resolves.
+            // Exempt: no class snapshot, so nothing resolves.
             TaxClassIdSnapshot = null,
 
             Quantity = 1,
@@ -230,7 +230,7 @@ public sealed class SaleBuilder
 
     /// <summary>
     /// Set a line's unit price: an open-price entry, or a negotiated one.
-    /// `priceOverride` is recorded on it — the minimum-price guard's trail (ADR-0013),
+    /// `priceOverride` is recorded on it — the minimum-price guard's trail,
     /// null for money the catalogue's price floor already covered. Gift-card lines
     /// aren't repriceable: the amount is the line's identity.
     /// </summary>
@@ -324,7 +324,7 @@ public sealed class SaleBuilder
 
     /// <summary>
     /// A line discount: one per line, replacing the last. One because the records do
-    /// (ADR-0005: one row, one reason), and the merchant's model is "this item is 10%",
+    /// (one row, one reason), and the merchant's model is "this item is 10%",
     /// not a stack of reasons — a second discount is reworded, not added up.
     /// </summary>
     public bool SetLineDiscount(TransactionLineItemId lineId, SaleDiscount? discount)
@@ -333,7 +333,7 @@ public sealed class SaleBuilder
         var index = _lines.FindIndex(l => l.Id == lineId);
         if (index < 0) return false;
 
-        // A card loads a known amount: discounting it breaks the receipt (ADR-0015).
+        // A card loads a known amount: discounting it breaks the receipt.
         if (_lines[index].IsGiftCard && discount is not null)
             return false;
 
@@ -555,9 +555,9 @@ public sealed class SaleBuilder
                 : l.Discount?.AmountOff(l.LineSubtotal) ?? Money.Zero(_currency)).ToList();
 
         // What each line can still give up once its own discount has taken its bite.
-        // The order discount is taken of this pool and divides it (ADR-0024).
-        // Gift-card lines are out of the pool: a card loads a known amount
-        // (ADR-0015), and that includes having nothing taken off it.
+        // The order discount is taken of this pool and divides it.
+        // Gift-card lines are out of the pool: a card loads a known amount,
+        // and that includes having nothing taken off it.
         var dividend = _lines.Select((l, i) => l.IsGiftCard ? Money.Zero(_currency) : l.LineSubtotal - ownDiscounts[i]).ToList();
         // Worked through: lines of 10.00 with 2.00 off, 30.00 with nothing off, and a 25.00 gift
         // card give a pool of 8.00, 30.00 and 0.00, so 38.00 is discountable.
@@ -576,7 +576,7 @@ public sealed class SaleBuilder
         var lineDiscounts = ownDiscounts.Select((d, i) => d + orderShares[i]).ToList();
 
         // Tax on what each line actually costs the customer: its price, less every
-        // discount that reached it. Gift-card lines are exempt (ADR-0015): a card
+        // discount that reached it. Gift-card lines are exempt: a card
         // preloads cash, and no rule list is consulted for them.
         var tax = TaxCalculation.Compute(
             _lines.Select((l, i) => (l.LineSubtotal - lineDiscounts[i],

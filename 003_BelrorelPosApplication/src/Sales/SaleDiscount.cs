@@ -10,7 +10,7 @@ using Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Application.Sales;
 
 /// <summary>
-/// A sale-level discount. Basis points (1 = 0.01%) avoid decimals; the money amount rounds once at the end (PME-SAL-014/016).
+/// A sale-level discount. Basis points (1 = 0.01%) avoid decimals; the money amount rounds once at the end.
 /// </summary>
 public sealed record SaleDiscount
 {

@@ -7,7 +7,7 @@ using Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Application.Sales;
 
 /// <summary>An ad-hoc line renamed from its gift-card placeholder at the till — printed on the receipt, shown on the
-/// fulfilment queue. The server re-validates the name (length / no control characters) before it lands on the line (PME-SAL-081).</summary>
+/// fulfilment queue. The server re-validates the name (length / no control characters) before it lands on the line.</summary>
 public sealed record SaleLineRename(string OriginalName, EmployeeId? ApprovedByEmployeeId)
 {
     public const int MaxNameLength = 100;

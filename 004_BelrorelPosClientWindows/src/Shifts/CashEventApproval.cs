@@ -10,7 +10,7 @@ using Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Client.Windows.Shifts;
 
 /// <summary>
-/// #160: who approved a large cash movement. Separate from CashEvent because
+/// Who approved a large cash movement. Separate from CashEvent because
 /// approval is a later action on an existing record: that keeps open shifts'
 /// expected cash stable while still letting Shift Close show the decision.
 /// </summary>

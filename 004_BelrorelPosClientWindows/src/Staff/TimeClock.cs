@@ -138,7 +138,7 @@ public sealed class TimeClock
     /// <summary>
     /// Where this employee is in the clock cycle. Local history decides —
     /// and once a punch has left the device, the server's answer overrides
-    /// it, because another terminal may have clocked them out since (#610).
+    /// it, because another terminal may have clocked them out since.
     /// </summary>
     public async Task<ClockStatus> StatusAsync(EmployeeId employeeId, CancellationToken cancellationToken = default)
     {
@@ -246,7 +246,7 @@ public sealed class TimeClock
     /// Does this employee have a punch in the outbox that has not reached the server yet?
     ///
     /// Keyed on the entity id like every other per-employee outbox decision
-    /// in the till (#611) — entity_id is this employee's ULID bytes and
+    /// in the till — entity_id is this employee's ULID bytes and
     /// nothing else uses them.
     /// </summary>
     private async Task<bool> HasQueuedPunchAsync(EmployeeId employeeId, CancellationToken cancellationToken)

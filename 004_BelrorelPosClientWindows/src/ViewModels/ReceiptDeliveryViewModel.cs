@@ -26,7 +26,7 @@ using Ids = Belrorel.Pos.Primitives.Ids;
 namespace Belrorel.Pos.Client.Windows.ViewModels;
 
 /// <summary>
-/// The receipt step shown once a sale is tendered and completed (Phase 8.7 §6.5):
+/// The receipt step shown once a sale is tendered and completed (§6.5):
 /// print the receipt to the configured printer, open the cash drawer on cash, and/or
 /// queue a customer email from here, without leaving the sale flow.
 /// </summary>

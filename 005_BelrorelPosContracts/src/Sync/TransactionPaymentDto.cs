@@ -15,7 +15,7 @@ namespace Belrorel.Pos.Contracts.Sync;
 /// architecture-decisions.md Decisions 2 and 3; cash bonus
 /// (change-given) defaults to null. <see cref="ManualEntry"/>
 /// / <see cref="ApprovedByEmployeeId"/> are BR-09 audit fields
-/// on a manual card entry. ETA-10d.
+/// on a manual card entry.
 /// </summary>
 public sealed record TransactionPaymentDto
 {
@@ -50,13 +50,13 @@ public sealed record TransactionPaymentDto
     public string? GiftCardId { get; init; }
 
     // BR-09 manual-entry audit. Defaulted (false/null) for every
-    // pre-ETA-10d caller and for non-card tenders; the matching
+    // older caller and for non-card tenders; the matching
     // <c>@-prefixed</c> columns on <c>transaction_payment</c> default
     // the same way so legacy rows synchronise unchanged. Both fields
     // are employee UUIDs and must not appear in log output (BR-18).
     //
     // The JSON shape omits these when absent (mirrors
-    // <c>ReportSyncAuditRow.DeviceName</c> in ETA-10e.1) so a pre-feature
+    // <c>ReportSyncAuditRow.DeviceName</c>) so a pre-feature
     // client's canonical bytes are unchanged.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool ManualEntry { get; init; } = false;

@@ -54,9 +54,8 @@ public sealed record ZReportResponse
     /// Physical-count detail of the opening float (denomination → count),
     /// surfaced so the workstation can render a "you had N × $denom at
     /// open" line under "Beginning Balance". Absent for float-only shifts
-    /// (no MO-6d count) — the value-based decode in
+    /// (no denomination count) — the value-based decode in
     /// <see cref="ZReportResponse"/>'s conversion contributes no entries.
-    /// ETA-10g.2.
     /// </summary>
     public IReadOnlyList<DenominationCountDto>? OpeningDenominations { get; init; }
 
@@ -64,7 +63,7 @@ public sealed record ZReportResponse
     /// Physical-count detail captured at close (denomination → count),
     /// surfaced so the workstation can render a "you counted N × $denom
     /// at close" line under "Cash Sales" / "Cash Back" or alongside
-    /// "Expected Cash In Drawer". Absent for float-only closes. ETA-10g.2.
+    /// "Expected Cash In Drawer". Absent for float-only closes.
     /// </summary>
     public IReadOnlyList<DenominationCountDto>? ClosingDenominations { get; init; }
 }
