@@ -1,8 +1,10 @@
 /*
  * The generic interface adds ordering by Ulid to the non-generic contract of a Value plus a
  * per-type static Prefix.
+ * Shared contract: a per-type prefix, not per-instance, plus the wrapped Ulid value.
  */
 using System;
+using Ulid = System.Ulid;
 
 namespace Belrorel.Pos.Primitives.Ids;
 
