@@ -70,7 +70,7 @@ public static class InventoryAdjuster
                 await db.SaveChangesAsync(cancellationToken);
                 return;
             }
-            catch (DbUpdateException ex) when (attempt < MaxSaveAttempts && IsInventoryConflict(ex))
+            catch (DbUpdateException ex) when (attempt < MaxSaveAttempts && IsRetryableConflict(ex))
             {
                 // SaveChangesAsync leaves the failing entities Modified /
                 // Added in the tracker, which would re-attempt the same
@@ -94,7 +94,7 @@ public static class InventoryAdjuster
     /// re-runs on a fresh snapshot; persistent conflicts still escape after
     /// <see cref="MaxSaveAttempts"/>.
     /// </summary>
-    private static bool IsInventoryConflict(DbUpdateException ex)
+    private static bool IsRetryableConflict(DbUpdateException ex)
     {
         // Checked first: a failed optimistic version check is retryable whatever entities were
         // involved.

@@ -280,7 +280,7 @@ public sealed class PosStore
         {
             foreach (var line in r.LineItems)
             {
-                if (line.LineType == "GiftCard") Load(NormalizeCode(line.GiftCardCode) ?? throw Fail(422, "invalid_gift_card_code"), line.LineTotal);
+                if (line.LineType == "GiftCard") LoadGiftCard(NormalizeCode(line.GiftCardCode) ?? throw Fail(422, "invalid_gift_card_code"), line.LineTotal);
                 else if (_stock.ContainsKey(line.VariantId)) _stock[line.VariantId] -= line.Quantity;
             }
         }
@@ -321,7 +321,7 @@ public sealed class PosStore
                 intent.Refunded += p.Amount;
                 (status, reference) = ("Captured", "re_" + Ulid.NewUlid());
             }
-            else if (!r.IsTrainingMode && cards[i] is { } code) Load(code, p.Amount);
+            else if (!r.IsTrainingMode && cards[i] is { } code) LoadGiftCard(code, p.Amount);
             else if (!r.IsTrainingMode && p.TenderType == "StoreCredit") _storeCredit[r.CustomerId!] += p.Amount;
             results.Add(new RefundPaymentResultDto { Id = p.Id, TenderType = p.TenderType, Amount = p.Amount, Status = status, ProcessorReference = reference });
         }
@@ -507,7 +507,7 @@ public sealed class PosStore
     }
 
     /// <summary>Loads a gift card, issuing it first when the code is new.</summary>
-    private void Load(string code, long amount)
+    private void LoadGiftCard(string code, long amount)
     {
         if (!_giftCards.TryGetValue(code, out var card))
             _giftCards[code] = card = new GiftCard { Id = GiftCardId.New().ToString(), Code = code };

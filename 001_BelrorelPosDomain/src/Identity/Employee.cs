@@ -20,7 +20,7 @@ public class Employee
 
     public required EmployeeRole Role { get; set; }
 
-    /// <summary>Argon2id.</summary>
+    /// <summary>PBKDF2-SHA256 (see PinHasher).</summary>
     public required string PinHash { get; set; }
 
     /// <summary>

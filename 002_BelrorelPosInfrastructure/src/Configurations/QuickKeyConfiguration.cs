@@ -16,7 +16,7 @@ public sealed class QuickKeyConfiguration : IEntityTypeConfiguration<QuickKey>
     {
         builder.ToTable("QuickKeys");
         builder.HasKey(k => k.Id);
-        builder.Property(k => k.Label).HasMaxLength(24);
+        builder.Property(k => k.Label).HasMaxLength(QuickKeyRules.MaxLabelLength);
         builder.Property(k => k.Color).HasMaxLength(16);
 
         // A second key saved to a page and slot that is already taken is rejected by the database.

@@ -22,7 +22,7 @@ public sealed class QuickKeyPageConfiguration : IEntityTypeConfiguration<QuickKe
         builder.ToTable("QuickKeyPages");
         builder.HasKey(p => p.Id);
 
-        builder.Property(p => p.Name).HasMaxLength(30);
+        builder.Property(p => p.Name).HasMaxLength(QuickKeyRules.MaxPageNameLength);
         // Not unique, so two pages at one location may share a Position value. The index serves
         // filtering by location and ordering by position.
         builder.HasIndex(p => new { p.LocationId, p.Position });

@@ -8,6 +8,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Belrorel.Pos.Domain.Sales;
+using Belrorel.Pos.Application.Sales;
 
 namespace Belrorel.Pos.Infrastructure.Configurations;
 
@@ -65,7 +66,7 @@ public sealed class TransactionLineItemConfiguration : IEntityTypeConfiguration<
         // Stores the name the line had before a rename, so both the old and the current name can
         // be read from the row.
         builder.Property<string>(RenamedFromName)
-            .HasMaxLength(200);
+            .HasMaxLength(SaleLineRename.MaxOriginalNameLength);
         // Reuses the shadow column declared above as its key. Neither side has a navigation, so
         // this link exists only in the schema.
         builder.HasOne<Domain.Identity.Employee>()

@@ -17,7 +17,7 @@ namespace Belrorel.Pos.Infrastructure.Conversions
         {
             // A tick is 100 ns, so ten ticks make a microsecond: a tick count ending in 4567 loses
             // 7 and ends in 4560.
-            return value.AddTicks(-(value.Ticks % 10));
+            return value.AddTicks(-(value.Ticks % TimeSpan.TicksPerMicrosecond));
         }
     }
 }

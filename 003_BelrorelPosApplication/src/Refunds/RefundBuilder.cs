@@ -16,14 +16,14 @@ namespace Belrorel.Pos.Application.Refunds;
 
 /// <summary>
 /// In-memory builder for an unsynced refund, created from an existing transaction via
-/// "Process Return". Mirrors <see cref="Transactions.TransactionBuilder"/> in shape — callers
+/// "Process Return". Mirrors <see cref="Sales.SaleBuilder"/> in shape — callers
 /// reference original-transaction lines, the builder snapshots the immutable bits
 /// (<see cref="TransactionLineItem.UnitPrice"/>, <see cref="TransactionLineItem.ProductNameSnapshot"/>)
 /// and computes proportional tax/subtotal.
 ///
 /// Refunds reuse <see cref="TransactionLineItem.UnitPrice"/> as the immutable
 /// selling price. Tax is pro-rated by <c>refundQty / originalQty</c> rather than recomputed via
-/// <c>TaxCalculator</c>, which keeps every refund consistent with what was originally charged.
+/// <c>TaxCalculation</c>, which keeps every refund consistent with what was originally charged.
 ///
 /// Caller-supplied <c>alreadyRefundedByLine</c> is the running total of refunded quantity per
 /// original line, summing prior complete refunds. The builder uses it only to validate
@@ -155,12 +155,12 @@ public sealed class RefundBuilder
 
         var taxBefore = TaxForUnits(original, priorQuantity);
         var taxAfter = TaxForUnits(original, priorQuantity + refundQuantity);
-        // allocated is the tax on this line not yet covered by the prior units.
-        var allocated = original.LineTaxTotal.MinorUnits - taxBefore;
+        // taxLeft is the tax on this line not yet covered by the prior units.
+        var taxLeft = original.LineTaxTotal.MinorUnits - taxBefore;
         // The clamp keeps one step between 0 and the tax still left. Example: tax 10 over 3 units,
         // refunding 1 then 2: TaxForUnits(1)=3 gives a first step of 3, then TaxForUnits(3)=10
-        // minus 3 gives 7, within the 7 allocated.
-        var minorUnits = Math.Clamp(taxAfter - taxBefore, 0, Math.Max(0, allocated));
+        // minus 3 gives 7, within the 7 left.
+        var minorUnits = Math.Clamp(taxAfter - taxBefore, 0, Math.Max(0, taxLeft));
         return new Money(minorUnits, _currency);
     }
 
@@ -296,7 +296,7 @@ public sealed class RefundBuilder
         ?? throw new InvalidOperationException($"Line {id} not found on original transaction {_originalTransaction.Id}.");
 }
 
-/// <summary>UI-side row in the return cart. Mirrors <see cref="Transactions.CartLine"/>.</summary>
+/// <summary>UI-side row in the return cart. Mirrors <see cref="Sales.SaleCartLine"/>.</summary>
 public sealed record RefundCartLine
 {
     public required RefundLineItemId Id { get; init; }

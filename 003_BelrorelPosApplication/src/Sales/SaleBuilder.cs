@@ -189,7 +189,7 @@ public sealed class SaleBuilder
 
         // One authoritative check, run before `_lines` can change: the UI gates
         // too, but that's decoration.
-        if (amount.MinorUnits is <= 0 or > 200000)
+        if (amount.MinorUnits is <= 0 or > GiftCardLines.MaxLoadMinor)
             throw new ArgumentOutOfRangeException(nameof(amount), "A gift card is loaded with 0.01–2,000.00.");
         // Both checks use MinorUnits, the same scale as the error message's bounds.
         if (amount.Currency != _currency)
@@ -558,18 +558,18 @@ public sealed class SaleBuilder
         // The order discount is taken of this pool and divides it.
         // Gift-card lines are out of the pool: a card loads a known amount,
         // and that includes having nothing taken off it.
-        var dividend = _lines.Select((l, i) => l.IsGiftCard ? Money.Zero(_currency) : l.LineSubtotal - ownDiscounts[i]).ToList();
+        var discountablePerLine = _lines.Select((l, i) => l.IsGiftCard ? Money.Zero(_currency) : l.LineSubtotal - ownDiscounts[i]).ToList();
         // Worked through: lines of 10.00 with 2.00 off, 30.00 with nothing off, and a 25.00 gift
         // card give a pool of 8.00, 30.00 and 0.00, so 38.00 is discountable.
-        var discountable = new Money(dividend.Sum(d => d.MinorUnits), _currency);
+        var discountable = new Money(discountablePerLine.Sum(d => d.MinorUnits), _currency);
 
         // The order discount is worked out on the discountable pool, not on the raw subtotal, so a
         // sale-wide percentage never counts amounts that line discounts or gift cards already
         // removed.
         var orderDiscount = _orderDiscount?.AmountOff(discountable) ?? Money.Zero(_currency);
-        // The result is indexed in step with dividend, giving one share per line; gift-card lines
+        // The result is indexed in step with discountablePerLine, giving one share per line; gift-card lines
         // sit in the pool at zero.
-        var orderShares = TaxAllocator.Allocate(orderDiscount, dividend);
+        var orderShares = TaxAllocator.Allocate(orderDiscount, discountablePerLine);
 
         // Each line's total discount is its own discount plus its order share, and that is the
         // figure both the tax base and the recorded LineDiscountTotal use.

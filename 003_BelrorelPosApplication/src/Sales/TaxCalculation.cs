@@ -23,18 +23,18 @@ public static class TaxCalculation
         var totals = new List<(TaxRule, Money)>();
 
         // Each distinct rate is computed once: simple rates first, then compound.
-        var ordered = lines.SelectMany(l => l.Rules)
+        var distinctRates = lines.SelectMany(l => l.Rules)
             .GroupBy(r => r.RateId)
             .Select(g => g.First())
             .ToList();
         // Deduplication keeps the first TaxRule seen for each RateId. Compound rates stay in
         // first-seen order among themselves.
-        var levels = ordered.Where(r => !r.IsCompound).Concat(ordered.Where(r => r.IsCompound));
+        var ratesInOrder = distinctRates.Where(r => !r.IsCompound).Concat(distinctRates.Where(r => r.IsCompound));
 
-        foreach (var rate in levels)
+        foreach (var rate in ratesInOrder)
         {
             var bases = new long[lines.Count];
-            var any = false;
+            var anyLineHasRate = false;
             for (var i = 0; i < lines.Count; i++)
             {
                 var classRules = lines[i].Rules;
@@ -42,7 +42,7 @@ public static class TaxCalculation
                 var position = IndexOf(classRules, rate.RateId);
                 if (position < 0)
                     continue;
-                any = true;
+                anyLineHasRate = true;
                 var basis = lines[i].Amount.MinorUnits;
                 // Only shares already computed can be added, so an earlier rate is included only
                 // if it was processed in an earlier pass.
@@ -57,18 +57,18 @@ public static class TaxCalculation
                 // Lines without the rate keep a base of zero. A negative basis is clamped to zero.
                 bases[i] = Math.Max(0, basis);
             }
-            if (!any)
+            if (!anyLineHasRate)
                 continue;
 
             // Bases 1 000 and 2 350 sum to 3 350; at 1 000 basis points that gives 335. A half
             // like 100.5 becomes 101.
             var amount = (long)decimal.Round((decimal)bases.Sum() * rate.BasisPoints / 10_000m, MidpointRounding.AwayFromZero);
-            var per = TaxAllocator.Allocate(new Money(amount, currency),
+            var lineShares = TaxAllocator.Allocate(new Money(amount, currency),
                 bases.Select(b => new Money(b, currency)).ToList());
-            // per has an entry for every line, but only lines carrying the rate record a share.
+            // lineShares has an entry for every line, but only lines carrying the rate record a share.
             for (var i = 0; i < lines.Count; i++)
                 if (IndexOf(lines[i].Rules, rate.RateId) >= 0)
-                    lineTaxes[i].Add(new LineTaxShare(rate, per[i]));
+                    lineTaxes[i].Add(new LineTaxShare(rate, lineShares[i]));
             // The total is the rounded pooled amount, not a sum of per-line shares.
             totals.Add((rate, new Money(amount, currency)));
         }

@@ -38,7 +38,7 @@ public static class ZReportCalculator
 
         // Cash in the drawer from sales — the cash actually tendered on those receipts, change excluded.
         var salePayments = realSales.SelectMany(TenderAmounts.NetPayments).ToList();
-        Money cashSales = salePayments.Where(p => p.Item1.TenderType == TenderType.Cash).Aggregate(zero, (sum, p) => sum + p.Item2);
+        Money cashSales = salePayments.Where(p => p.Payment.TenderType == TenderType.Cash).Aggregate(zero, (sum, p) => sum + p.Net);
         // Every refund passed in is counted, with no status filter; only its cash payments come
         // out of the drawer.
         Money cashRefunds = refunds.SelectMany(r => r.Payments).Where(p => p.TenderType == TenderType.Cash).Aggregate(zero, (sum, p) => sum + p.Amount);
@@ -107,12 +107,12 @@ public static class ZReportCalculator
         => events.Where(e => e.EventType == type).Aggregate(Money.Zero(currency), (sum, e) => sum + e.Amount);
 
     private static IReadOnlyList<ZReportTenderLine> BuildTenderLines(
-        IEnumerable<(TransactionPayment, Money amount)> salePayments,
+        IEnumerable<(TransactionPayment Payment, Money Net)> salePayments,
         IEnumerable<Refund> refunds,
         Currency currency)
     {
         var zero = Money.Zero(currency);
-        var salesByTender = salePayments.GroupBy(p => p.Item1.TenderType).ToDictionary(g => g.Key, g => g.Aggregate(zero, (s, p) => s + p.Item2));
+        var salesByTender = salePayments.GroupBy(p => p.Payment.TenderType).ToDictionary(g => g.Key, g => g.Aggregate(zero, (s, p) => s + p.Net));
         var refundsByTender = refunds.SelectMany(r => r.Payments)
                                      .GroupBy(p => p.TenderType)
                                      .ToDictionary(g => g.Key, g => g.Aggregate(zero, (s, p) => s + p.Amount));
