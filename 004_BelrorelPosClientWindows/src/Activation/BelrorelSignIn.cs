@@ -255,7 +255,7 @@ public sealed class BelrorelSignIn : IBelrorelSignIn
         }
 
         // The response is disposed on every path after this point, including the failure return.
-        using var turnaround = response;
+        using var tokenResponse = response;
 
         System.Text.Json.Nodes.JsonObject? node = null;
         try
@@ -271,7 +271,7 @@ public sealed class BelrorelSignIn : IBelrorelSignIn
 
         // Success needs a 2xx status and a non-empty string access_token; anything else, even a
         // 2xx, is a rejection.
-        if (turnaround.IsSuccessStatusCode
+        if (tokenResponse.IsSuccessStatusCode
             && node is not null
             && node["access_token"] is System.Text.Json.Nodes.JsonValue tokenValue
             && tokenValue.TryGetValue<string>(out var accessToken)
@@ -287,7 +287,7 @@ public sealed class BelrorelSignIn : IBelrorelSignIn
         }
 
         // Only the status code is logged, never the body.
-        _logger.LogWarning("Belrorel token endpoint returned {Status}", (int)turnaround.StatusCode);
+        _logger.LogWarning("Belrorel token endpoint returned {Status}", (int)tokenResponse.StatusCode);
         return new SignInResult.Failed("Belrorel didn't accept the sign-in. Please try again.");
     }
 

@@ -69,7 +69,7 @@ public static class LocalTerminalIdentity
                                cancellationToken);
 
         var identityChanged = false;
-        var archiveCandidates = 0;
+        var discardedUnsyncedCount = 0;
         string? archiveBackupPath = null;
         // A first activation on an empty database skips the backup and the clearing, and
         // identityChanged stays false.
@@ -78,9 +78,9 @@ public static class LocalTerminalIdentity
             // Only entries not yet Synced count. For example, 3 pending and 10 synced entries give
             // 3 and trigger a backup, while 0 pending means the data is cleared with no backup.
             // The path can still be null when BackupAsync finds no file to copy.
-            archiveCandidates = await db.OutboxEntries
+            discardedUnsyncedCount = await db.OutboxEntries
                 .CountAsync(e => e.Status != OutboxStatus.Synced, cancellationToken);
-            if (archiveCandidates > 0)
+            if (discardedUnsyncedCount > 0)
             {
                 archiveBackupPath = await BackupAsync(db, cancellationToken);
             }
@@ -162,7 +162,7 @@ public static class LocalTerminalIdentity
         return new ActivationApplyResult(
             new TerminalContext(merchant, location, terminal),
             identityChanged,
-            archiveCandidates,
+            discardedUnsyncedCount,
             archiveBackupPath);
     }
 

@@ -55,11 +55,11 @@ public sealed record LoopbackCallback(bool IsCallback, string? Code, string? Sta
                    $"div{{max-width:420px;text-align:center}}h1{{font-size:20px}}p{{color:#666}}" +
                    $"</style></head><body><div><h1>{System.Net.WebUtility.HtmlEncode(heading)}</h1>" +
                    $"<p>{System.Net.WebUtility.HtmlEncode(body)}</p></div></body></html>";
-        var body0 = System.Text.Encoding.UTF8.GetBytes(html);
+        var bodyBytes = System.Text.Encoding.UTF8.GetBytes(html);
         var head = System.Text.Encoding.ASCII.GetBytes(
             $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nConnection: close\r\n" +
-            $"Cache-Control: no-store\r\nContent-Length: {body0.Length}\r\n\r\n");
-        return [.. head, .. body0];
+            $"Cache-Control: no-store\r\nContent-Length: {bodyBytes.Length}\r\n\r\n");
+        return [.. head, .. bodyBytes];
     }
 
     private static string Decode(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));

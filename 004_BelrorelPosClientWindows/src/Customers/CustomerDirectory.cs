@@ -48,8 +48,8 @@ public sealed class CustomerDirectory
         // The term is trimmed and lowercased once here, and the query lowercases each text column,
         // so " Smith " finds "Alice SMITH"; a null or whitespace term takes the recent-customers
         // branch instead.
-        var glob = term?.Trim().ToLowerInvariant();
-        if (string.IsNullOrEmpty(glob))
+        var needle = term?.Trim().ToLowerInvariant();
+        if (string.IsNullOrEmpty(needle))
         {
             // With no term, the most recently updated customers come first.
             return await query.OrderByDescending(c => c.UpdatedAt).Take(MaxResults).ToListAsync(cancellationToken);
@@ -58,10 +58,10 @@ public sealed class CustomerDirectory
         // Phone is compared without lowercasing, so the term matches its digits and symbols as
         // stored; results are sorted by display name.
         return await query
-            .Where(c => c.DisplayName.ToLower().Contains(glob)
-                        || (c.Email != null && c.Email.ToLower().Contains(glob))
-                        || (c.Phone != null && c.Phone.Contains(glob))
-                        || (c.CompanyName != null && c.CompanyName.ToLower().Contains(glob)))
+            .Where(c => c.DisplayName.ToLower().Contains(needle)
+                        || (c.Email != null && c.Email.ToLower().Contains(needle))
+                        || (c.Phone != null && c.Phone.Contains(needle))
+                        || (c.CompanyName != null && c.CompanyName.ToLower().Contains(needle)))
             .OrderBy(c => c.DisplayName)
             .Take(MaxResults)
             .ToListAsync(cancellationToken);
@@ -80,12 +80,12 @@ public sealed class CustomerDirectory
     {
         var first = Clean(firstName);
         var last = Clean(lastName);
-        var pho = Clean(phone);
+        var cleanPhone = Clean(phone);
         var mail = Clean(email);
         // The display name falls back from the joined names to the email, then the phone: first
         // "Ann" with no last name gives "Ann", and a phone alone gives the phone itself.
         var displayName = Clean(string.Join(' ', new[] { first, last }.Where(n => n is not null)))
-            ?? mail ?? pho;
+            ?? mail ?? cleanPhone;
         if (displayName is null)
         {
             return (null, "Enter a name, phone or email.");
@@ -95,7 +95,7 @@ public sealed class CustomerDirectory
             return (null, "That email address doesn't look right.");
         }
         // Lengths are checked after trimming, on the cleaned values.
-        if (new[] { first, last, pho }.Any(v => v is { Length: > 100 }) || mail is { Length: > 254 })
+        if (new[] { first, last, cleanPhone }.Any(v => v is { Length: > 100 }) || mail is { Length: > 254 })
         {
             return (null, "Names and phone are at most 100 characters.");
         }
@@ -109,7 +109,7 @@ public sealed class CustomerDirectory
             DisplayName = displayName,
             FirstName = first,
             LastName = last,
-            Phone = pho,
+            Phone = cleanPhone,
             Email = mail,
             CreatedAt = now,
             UpdatedAt = now,
@@ -122,7 +122,7 @@ public sealed class CustomerDirectory
             MerchantId = merchantId.ToString(),
             FirstName = first,
             LastName = last,
-            Phone = pho,
+            Phone = cleanPhone,
             Email = mail,
         };
         var idempotencyKey = IdempotencyKey.New();

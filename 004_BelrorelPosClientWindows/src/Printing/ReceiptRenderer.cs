@@ -16,8 +16,8 @@ using Belrorel.Pos.Domain.Sales;
 using Belrorel.Pos.Primitives;
 using Belrorel.Pos.Primitives.Ids;
 
-using SalesLines = System.Collections.Generic.IReadOnlyDictionary<Belrorel.Pos.Primitives.Ids.TransactionLineItemId, Belrorel.Pos.Client.Windows.Sales.SaleLineExtra>;
-using SalesPays = System.Collections.Generic.IReadOnlyDictionary<Belrorel.Pos.Primitives.Ids.TransactionPaymentId, Belrorel.Pos.Primitives.Ids.EmployeeId>;
+using LineExtrasById = System.Collections.Generic.IReadOnlyDictionary<Belrorel.Pos.Primitives.Ids.TransactionLineItemId, Belrorel.Pos.Client.Windows.Sales.SaleLineExtra>;
+using ManualEntriesByPayment = System.Collections.Generic.IReadOnlyDictionary<Belrorel.Pos.Primitives.Ids.TransactionPaymentId, Belrorel.Pos.Primitives.Ids.EmployeeId>;
 using StoredValuePayments = System.Collections.Generic.IReadOnlyDictionary<string, Belrorel.Pos.Client.Windows.Sales.StoredValuePayment>;
 
 namespace Belrorel.Pos.Client.Windows.Printing;
@@ -47,8 +47,8 @@ public static class ReceiptRenderer
         ReceiptTemplate template = ReceiptTemplate.Standard,
         bool isReprint = false,
         StoreReceiptText? storeText = null,
-        SalesPays? manualEntries = null,
-        SalesLines? lines = null,
+        ManualEntriesByPayment? manualEntries = null,
+        LineExtrasById? lines = null,
         StoredValuePayments? storedValue = null,
         bool fullGiftCardCodes = false,
         IReadOnlyDictionary<TransactionLineItemId, long>? giftCardBalances = null)
@@ -85,7 +85,7 @@ public static class ReceiptRenderer
 
             // A gift-card line shows the masked card code in place of the product name. Every
             // other line keeps its name snapshot.
-            var page = new ReceiptLineItem
+            var lineItem = new ReceiptLineItem
             {
                 Name = extra?.IsGiftCard == true
                     ? $"Gift card {GiftCardCodes.Mask(extra.GiftCardCode)}"
@@ -102,16 +102,16 @@ public static class ReceiptRenderer
             // A price-overridden line notes its original price; a gift-card line notes its full
             // code when asked for and the balance left on it.
             if (extra is not null && !extra.IsGiftCard && extra.OriginalUnitPriceMinor is long original)
-                page = page with { Note = $"Price changed from {Money.Usd(original)}" };
+                lineItem = lineItem with { Note = $"Price changed from {Money.Usd(original)}" };
             else if (extra is not null && extra.IsGiftCard)
-                page = page with { Note = GiftCardNote(extra, fullGiftCardCodes,
+                lineItem = lineItem with { Note = GiftCardNote(extra, fullGiftCardCodes,
                                          giftCardBalances is not null
                                          && giftCardBalances.TryGetValue(l.Id, out long bal) ? bal : null)
                             ?? l.Note };
 
             // Note still holds the line's own note unless replaced above. A price-changed line
             // loses it, while a gift-card line keeps it whenever GiftCardNote returns null.
-            return page;
+            return lineItem;
         }).ToArray();
 
         // Each tax label shows its rate converted from basis points: 825 / 100m prints as "8.25%",
@@ -136,7 +136,7 @@ public static class ReceiptRenderer
         {
             // Brand and last-4 snapshots are copied for every tender; for non-card payments they
             // carry whatever the payment stored.
-            var page = new ReceiptPaymentLine
+            var paymentLine = new ReceiptPaymentLine
             {
                 TenderLabel = LabelFor(p.TenderType),
                 Amount = p.Amount,
@@ -149,7 +149,7 @@ public static class ReceiptRenderer
 
             // A card result a manager entered is marked on the card line; a stored-value tender
             // carries its own note.
-            page = page with { Note = p.TenderType == TenderType.Card && manualEntries is not null
+            paymentLine = paymentLine with { Note = p.TenderType == TenderType.Card && manualEntries is not null
                         && manualEntries.ContainsKey(p.Id)
                 ? ManualEntryNote
                 : storedValue is not null && storedValue.TryGetValue(p.Id.ToString(), out var sv)
@@ -159,7 +159,7 @@ public static class ReceiptRenderer
             // A manager-entered card result takes precedence over a stored-value note. The
             // stored-value dictionary is keyed by the payment id's string form, so a caller must
             // build its keys with the same ToString.
-            return page;
+            return paymentLine;
         }).ToArray();
 
         // Kind is left at its default here, while the refund receipt sets Refund. The training

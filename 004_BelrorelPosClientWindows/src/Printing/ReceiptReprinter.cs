@@ -141,7 +141,7 @@ public sealed class ReceiptReprinter
             return ReprintResult.Nothing("That sale is no longer on this terminal.");
 
         var cashier = await CashierAsync(ctx, sale.EmployeeId, cancellationToken);
-        var whoPaid = await ManualCardEntry.LoadForAsync(ctx, sale.Id, cancellationToken);
+        var manualEntries = await ManualCardEntry.LoadForAsync(ctx, sale.Id, cancellationToken);
 
         var document = ReceiptRenderer.Render(
             sale,
@@ -150,7 +150,7 @@ public sealed class ReceiptReprinter
             _session.CurrentTerminal!,
             cashier,
             storeText: _storeText?.Current,
-            manualEntries: whoPaid,
+            manualEntries: manualEntries,
             lines: await SaleLineExtra.LoadForAsync(ctx, sale.Id, cancellationToken),
             storedValue: await StoredValuePayment.LoadForAsync(ctx, sale.Id.ToString(), cancellationToken),
             isReprint: true);

@@ -34,10 +34,10 @@ public static class ReceiptEmailRenderer
     /// </summary>
     public static Rendered Render(ReceiptDocument document)
     {
-        var refund = document.Kind == ReceiptKind.Refund;
+        var isRefund = document.Kind == ReceiptKind.Refund;
         // The subject is plain text and is not escaped; with merchant name M and receipt number
         // 1042 it reads "M refund receipt #1042" for a refund and "M receipt #1042" otherwise.
-        var subject = document.Header.MerchantName + (refund ? " refund receipt #" : " receipt #") + document.Header.ReceiptNumber;
+        var subject = document.Header.MerchantName + (isRefund ? " refund receipt #" : " receipt #") + document.Header.ReceiptNumber;
         return new Rendered(subject, RenderPlainText(document), RenderHtml(document));
     }
 

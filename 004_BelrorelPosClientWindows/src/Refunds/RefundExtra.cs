@@ -37,10 +37,9 @@ public sealed class RefundExtra
     public static async Task<RefundExtra?> LoadAsync(
         ClientDbContext db, RefundId id, CancellationToken cancellationToken = default)
     {
-        var refundId = id;
         // A refund with no stored extras yields null rather than an error, and the cancellation
         // token is passed through to the query.
         return await db.RefundExtras.AsNoTracking()
-            .FirstOrDefaultAsync(e => e.RefundId == refundId, cancellationToken);
+            .FirstOrDefaultAsync(e => e.RefundId == id, cancellationToken);
     }
 }

@@ -204,10 +204,9 @@ public sealed class CurrentSaleStore
                 return null;
             }
 
-            var options = JsonOptions;
             // Parsed directly rather than through Deserialize, so a JsonException here is caught
             // by the outer handler, and either path returns null.
-            var cart = JsonSerializer.Deserialize<CurrentCart>(row.CartJson, options);
+            var cart = JsonSerializer.Deserialize<CurrentCart>(row.CartJson, JsonOptions);
             // Lines defaults to empty in case a stored document deserializes it as null. Example:
             // a row stamped by a previous process's run differs from this _runId and gives
             // FromEarlierRun true; once this run saves, it gives false.

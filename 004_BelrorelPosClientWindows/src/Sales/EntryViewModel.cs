@@ -103,9 +103,9 @@ public partial class EntryViewModel : ObservableObject
         var result = new EntryResult(amount, reason, code);
         // Any non-null string from the caller's rule, even an empty one, rejects the entry and
         // becomes the shown message, while null accepts it.
-        if (_request.Validate?.Invoke(result) is { } reason2)
+        if (_request.Validate?.Invoke(result) is { } rejection)
         {
-            ErrorMessage = reason2;
+            ErrorMessage = rejection;
             return false;
         }
         Result = result;

@@ -153,30 +153,30 @@ public sealed record PricedSale(
                 if (line.Discount is not null)
                 {
                     // To returning null means the stored discount cannot be rebuilt.
-                    var renamedDiscount = ParkedDiscounts.To(line.Discount);
-                    if (renamedDiscount is null)
+                    var lineDiscount = ParkedDiscounts.To(line.Discount);
+                    if (lineDiscount is null)
                     {
                         // Returns false here because totals without this discount could not match
                         // the recorded ones.
                         return false;
                     }
 
-                    builder.SetLineDiscount(restored.Id, renamedDiscount);
+                    builder.SetLineDiscount(restored.Id, lineDiscount);
                 }
             }
 
             // Applied only after every line and line discount is in place.
             if (OrderDiscount is not null)
             {
-                var renamed = ParkedDiscounts.To(OrderDiscount);
-                if (renamed is null)
+                var orderDiscount = ParkedDiscounts.To(OrderDiscount);
+                if (orderDiscount is null)
                 {
                     // Same rule as for a line discount: a discount that cannot be rebuilt fails
                     // the whole replay.
                     return false;
                 }
 
-                builder.SetOrderDiscount(renamed);
+                builder.SetOrderDiscount(orderDiscount);
             }
         }
         catch (Exception ex) when (

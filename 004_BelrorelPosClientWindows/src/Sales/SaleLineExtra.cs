@@ -132,9 +132,9 @@ namespace Belrorel.Pos.Client.Windows.Sales
             // 32 for a card code, and 200 each for the reason and the former name. The reason cap
             // matches SalePriceRules.MaxReasonLength.
             builder.Property(e => e.LineType).HasMaxLength(16);
-            builder.Property(e => e.GiftCardCode).HasMaxLength(32);
-            builder.Property(e => e.OverrideReason).HasMaxLength(200);
-            builder.Property(e => e.RenamedFromName).HasMaxLength(200);
+            builder.Property(e => e.GiftCardCode).HasMaxLength(GiftCardCodes.MaxLength);
+            builder.Property(e => e.OverrideReason).HasMaxLength(SalePriceRules.MaxReasonLength);
+            builder.Property(e => e.RenamedFromName).HasMaxLength(SaleLineRename.MaxOriginalNameLength);
         }
     }
 }

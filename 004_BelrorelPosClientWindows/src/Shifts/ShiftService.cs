@@ -411,7 +411,7 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
         var approvers = await LoadApproversAsync(shift, cancellationToken);
         var training = await LoadTrainingEventsAsync(shift, cancellationToken);
         // EntityId holds the shift id's value as bytes.
-        var payload = new OutboxEntry
+        return new OutboxEntry
         {
             Id = SyncOutboxId.New(),
             EntityType = nameof(Shift),
@@ -430,7 +430,6 @@ public sealed class ShiftService(ClientDbContext db, SessionState session)
             Priority = 0,
             SequenceNumber = await NextSequenceNumberAsync(cancellationToken),
         };
-        return payload;
     }
 
     /// <summary>

@@ -6,6 +6,7 @@
  * the second adds optional extras found in lookups the caller supplies. When a lookup is null or
  * has no entry for an item, that item is sent with only its snapshot.
  */
+using Belrorel.Pos.Application.Sales;
 using Belrorel.Pos.Client.Windows.Sales;
 using Belrorel.Pos.Contracts.Sync;
 using Belrorel.Pos.Domain.Common;
@@ -158,9 +159,9 @@ internal static class TransactionSyncMapper
             {
                 Rename = new LineRenameDto
                 {
-                    OriginalName = renamedFrom.Length <= 200
+                    OriginalName = renamedFrom.Length <= SaleLineRename.MaxOriginalNameLength
                         ? renamedFrom
-                        : renamedFrom[..200].TrimEnd(),
+                        : renamedFrom[..SaleLineRename.MaxOriginalNameLength].TrimEnd(),
                     ApprovedByEmployeeId = extra.RenameApprovedByEmployeeId?.ToString(),
                 },
             };

@@ -431,7 +431,7 @@ public partial class CardPaymentViewModel : ObservableObject, IActivatable
                 // The ??= keeps a key already held, so a start sent again after a lost answer
                 // reuses it; a new key is made only for a fresh attempt.
                 var startKey = _startKey ??= IdempotencyKey.New();
-                var mixedTender = PendingCardStart.From(request);
+                var pendingStart = PendingCardStart.From(request);
                 // The attempt is saved before the request goes out, so if the till stops while
                 // waiting, the restart re-checks instead of charging blind. It keeps the priced
                 // cart and the cash part so the resumed cart can be matched and is not charged in
@@ -443,7 +443,7 @@ public partial class CardPaymentViewModel : ObservableObject, IActivatable
                     StartedAt: DateTimeOffset.UtcNow,
                     StartIdempotencyKey: startKey.ToString(),
                     CashPortionMinor: _cashPortion is { } cash ? cash.MinorUnits : null,
-                    Start: mixedTender,
+                    Start: pendingStart,
                     Sale: PricedSale.From(_sale.Builder)));
                 try
                 {
@@ -1152,10 +1152,10 @@ public partial class CardPaymentViewModel : ObservableObject, IActivatable
         // The sync envelope needs the approving manager per payment, keyed per
         // payment id. A normal card sale gets no entry here — it carries a
         // PaymentIntent and no ManualCardEntry row at all.
-        var proofs = new Dictionary<TransactionPaymentId, EmployeeId>();
+        var manualEntries = new Dictionary<TransactionPaymentId, EmployeeId>();
         if (manualEntryApprover is { } approver)
         {
-            proofs[cardPayment.Id] = approver;
+            manualEntries[cardPayment.Id] = approver;
             _context.ManualCardEntries.Add(new ManualCardEntry
             {
                 TransactionPaymentId = cardPayment.Id,
@@ -1177,7 +1177,7 @@ public partial class CardPaymentViewModel : ObservableObject, IActivatable
             Payload = OutboxJson.Serialize(
                 TransactionSyncMapper.ToRequest(
                     transaction,
-                    proofs,
+                    manualEntries,
                     saleExtras.ToDictionary(e => e.LineItemId),
                     storedValue.ToDictionary(s => s.PaymentId))),
             IdempotencyKey = transaction.IdempotencyKey,
@@ -1210,8 +1210,7 @@ public partial class CardPaymentViewModel : ObservableObject, IActivatable
     {
         if (_completedTransaction is { } transaction)
         {
-            var delivery = _deliveryFactory(_sale, transaction);
-            _navigation.NavigateToInstance(delivery);
+            _navigation.NavigateToInstance(_deliveryFactory(_sale, transaction));
             return;
         }
 

@@ -300,8 +300,7 @@ public partial class CashPaymentViewModel : ObservableObject
 
             ChangeText = change.ToString();
 
-            var delivery = _deliveryFactory(_sale, transaction);
-            _navigation.NavigateToInstance(delivery);
+            _navigation.NavigateToInstance(_deliveryFactory(_sale, transaction));
         }
         catch (Exception ex)
         {

@@ -49,8 +49,7 @@ public partial class OpenShiftViewModel : ObservableObject
         _shiftService = shiftService;
         _session = session;
         _navigation = navigation;
-        string currency = session.CurrentMerchant?.DefaultCurrency.IsoCode ?? "USD";
-        Count = new DenominationCount(currency);
+        Count = new DenominationCount(session.CurrentMerchant?.DefaultCurrency.IsoCode ?? "USD");
         Count.TotalChanged += (_, _) =>
         {
             // Minor units are formatted with two decimals, for example a TotalMinor of 12345
@@ -97,7 +96,7 @@ public partial class OpenShiftViewModel : ObservableObject
 
         // This check runs in both modes; in counting mode FloatText holds the formatted counted
         // total, so it parses.
-        if (!decimal.TryParse(FloatText, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal f) || f < 0)
+        if (!decimal.TryParse(FloatText, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal typedFloat) || typedFloat < 0)
         {
             ErrorMessage = "Enter a non-negative starting float.";
             return;
@@ -106,11 +105,11 @@ public partial class OpenShiftViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var cur = _session.CurrentMerchant!.DefaultCurrency;
+            var currency = _session.CurrentMerchant!.DefaultCurrency;
             // In denomination mode the counted total is used as the starting float.
             var openingFloat = CountByDenomination
-                ? new Money(Count.TotalMinor, cur)
-                : new Money((long)Math.Round(f * 100), cur);
+                ? new Money(Count.TotalMinor, currency)
+                : new Money((long)Math.Round(typedFloat * 100), currency);
             await _shiftService.OpenShiftAsync(openingFloat, OpeningNote, default, CountByDenomination ? Count.ToDtos() : null);
             _navigation.NavigateTo<SaleViewModel>();
         }

@@ -241,12 +241,12 @@ public partial class PrinterSettingsViewModel : ObservableObject
             Message = success;
             // StatusText changes only when the result carries a status; otherwise the previous
             // status stays on screen.
-            if (result.Status is { } t) StatusText = t.Message;
+            if (result.Status is { } status) StatusText = status.Message;
         }
         else
         {
             ErrorMessage = result.ErrorMessage;
-            if (result.Status is { } f) StatusText = f.Message;
+            if (result.Status is { } status) StatusText = status.Message;
         }
     }
 }

@@ -92,7 +92,7 @@ public partial class RefundCompletionViewModel : ObservableObject
     /// not be in training. For example, a total of 250000 hides the gift-card choice.
     /// </summary>
     public bool CanRefundToGiftCard
-        => !_session.IsTrainingMode && _building.Builder.Total.MinorUnits is > 0 and <= 200000;
+        => !_session.IsTrainingMode && _building.Builder.Total.MinorUnits is > 0 and <= GiftCardLines.MaxLoadMinor;
 
     /// <summary>
     /// When the sale was paid on a gift card, only its masked last4 is shown, because the money

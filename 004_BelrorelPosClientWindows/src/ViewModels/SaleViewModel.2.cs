@@ -104,12 +104,12 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         }
 
         // A barcode wins over a SKU when both claim the same code.
-        foreach (var code in barcodes)
+        foreach (var barcode in barcodes)
         {
             // Barcodes for variants that got no catalogue item are skipped.
-            if (byVariant.TryGetValue(code.VariantId, out var item))
+            if (byVariant.TryGetValue(barcode.VariantId, out var item))
             {
-                byCode[code.Barcode] = item;
+                byCode[barcode.Barcode] = item;
             }
         }
 

@@ -202,9 +202,8 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
     private void OpenPendingCardCheck()
     {
         // Goes through the ordinary card-payment screen: there is no second payment flow to keep in step.
-        var payment = _cardPaymentFactory(this);
         // The same factory as PayCard is used, with this view model passed in.
-        _navigation.NavigateToInstance(payment);
+        _navigation.NavigateToInstance(_cardPaymentFactory(this));
     }
 
     // ---- parking -------------------------------------------------------
@@ -307,8 +306,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
         }
         if (!CanPay)
             return;
-        var cash = _cashPaymentFactory(this);
-        _navigation.NavigateToInstance(cash);
+        _navigation.NavigateToInstance(_cashPaymentFactory(this));
     }
 
     [RelayCommand]
@@ -335,8 +333,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             PayCash();
             return;
         }
-        var card = _cardPaymentFactory(this);
-        _navigation.NavigateToInstance(card);
+        _navigation.NavigateToInstance(_cardPaymentFactory(this));
     }
 
     [RelayCommand]
@@ -484,8 +481,8 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
             AmountLabel: "Price", Suggested: null,
             AskReason: false, ReasonRequired: false, AskCode: true,
             CodeLabel: "Minutes", CodeRequired: true, ConfirmText: "Save",
-            Validate: r => int.TryParse(r.Code, out var m) && m is >= 0 and <= 240
-                ? null : $"Enter 0 to {240} minutes."));
+            Validate: r => int.TryParse(r.Code, out var m) && m is >= 0 and <= InactivityLockSettings.MaxMinutes
+                ? null : $"Enter 0 to {InactivityLockSettings.MaxMinutes} minutes."));
         // The code is parsed again because the prompt returns raw text, and a cancelled prompt
         // gives null so nothing is saved.
         if (entered?.Code is null || !int.TryParse(entered.Code, out var minutes)) return;
@@ -555,8 +552,7 @@ public partial class SaleViewModel : ObservableObject, IActivatable, IDisposable
     {
         // The factory builds the cash event screen for the given type, which covers pay in, pay
         // out, drop and no sale.
-        var payIn = _cashEventFactory(eventType);
-        _navigation.NavigateToInstance(payIn);
+        _navigation.NavigateToInstance(_cashEventFactory(eventType));
     }
 
     /// <summary>Called after a successful payment to reset the register.</summary>

@@ -216,10 +216,10 @@ public partial class SaleViewModel
         // Under two days, the age is given in whole hours, for example 36 hours. From two days on
         // it is given in whole days, so 3.5 days reads as "3 days". From 30 days the message warns
         // that sales may be refused.
-        string how = age.TotalDays >= 2 ? $"{(int)age.TotalDays} days" : $"{(int)age.TotalHours} hours";
+        string ageText = age.TotalDays >= 2 ? $"{(int)age.TotalDays} days" : $"{(int)age.TotalHours} hours";
         return age.TotalDays >= 30
-            ? $"The catalog hasn't synced for {how}. Prices are out of date and sales may be refused: connect to the internet and sync."
-            : $"The catalog hasn't synced for {how}. Prices may be out of date: connect to the internet so it can sync.";
+            ? $"The catalog hasn't synced for {ageText}. Prices are out of date and sales may be refused: connect to the internet and sync."
+            : $"The catalog hasn't synced for {ageText}. Prices may be out of date: connect to the internet so it can sync.";
     }
 
     private void AddOpenPriceLine(CatalogItem item, OpenPriceProduct open)
@@ -358,8 +358,8 @@ public partial class SaleViewModel
         string? reason = result!.Reason;
         // The reason is cut to 200 characters. The same clipped text goes into the approval
         // prompt, the override record and the audit entry.
-        string? clippedReason = reason is not null && reason.Length > 200
-            ? reason[..200]
+        string? clippedReason = reason is not null && reason.Length > SalePriceRules.MaxReasonLength
+            ? reason[..SalePriceRules.MaxReasonLength]
             : result.Reason;
         // When no approval is needed, the operator stands as the approver.
         EmployeeId? approver = operatorEmployee?.Id;
@@ -400,8 +400,8 @@ public partial class SaleViewModel
         Employee? employee = _session.CurrentEmployee;
         // An operator who may override prices also renames without approval. Others need approval
         // unless the store setting lets everyone rename. Missing settings count as not allowed.
-        bool manager = employee is not null && EmployeePolicies.CanOverridePriceWithoutApproval(employee.Role);
-        bool needsApproval = !manager
+        bool canOverridePrices = employee is not null && EmployeePolicies.CanOverridePriceWithoutApproval(employee.Role);
+        bool needsApproval = !canOverridePrices
             && (_storeSettings is null || !_storeSettings.Current.EveryoneMayRenameCustomItems);
         // The name before any rename is used in the prompt title and the approval text, so a
         // second rename still names the original item.
@@ -420,7 +420,7 @@ public partial class SaleViewModel
             "Rename",
             r => SaleLineRename.Clean(r.Code) is not null ? null : "Enter 1 to 100 characters on one line.",
             line.ProductNameSnapshot,
-            100));
+            SaleLineRename.MaxNameLength));
         // A cancelled or invalid entry cleans to null. That, or leaving the name as it is now,
         // ends the command with no change.
         string? renamed = SaleLineRename.Clean(result?.Code);
@@ -431,7 +431,7 @@ public partial class SaleViewModel
 
         // Only a price-override operator is recorded as the renamer up front. Anyone else is
         // recorded as null unless a manager approves.
-        EmployeeId? renamer = manager ? employee!.Id : null;
+        EmployeeId? renamer = canOverridePrices ? employee!.Id : null;
         // Renaming back to the original name needs no approval.
         if (needsApproval && renamed != current)
         {
@@ -619,7 +619,7 @@ public partial class SaleViewModel
                 long loaded = r.Amount!.Value.MinorUnits;
                 // The amount must be between 1 and 200,000 minor units, that is $0.01 to
                 // $2,000.00.
-                if (loaded is <= 0 or > 200_000)
+                if (loaded is <= 0 or > GiftCardLines.MaxLoadMinor)
                 {
                     return "Load between $0.01 and $2,000.00.";
                 }

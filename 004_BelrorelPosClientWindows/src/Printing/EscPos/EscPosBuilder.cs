@@ -139,17 +139,17 @@ internal sealed class EscPosBuilder
         var labelWidth = columns - right.Length - 1;
         var label = Wrap(left, labelWidth);
 
-        var total = new List<string>(label.Count);
+        var lines = new List<string>(label.Count);
         // A label that wraps to no lines, such as one of only spaces wider than the room, still
         // yields one line holding the figure.
         var first = label.Count > 0 ? label[0] : string.Empty;
-        total.Add(first + new string(' ', columns - first.Length - right.Length) + right);
+        lines.Add(first + new string(' ', columns - first.Length - right.Length) + right);
         for (var i = 1; i < label.Count; i++)
         {
-            total.Add(label[i]);
+            lines.Add(label[i]);
         }
 
-        return total;
+        return lines;
     }
 
     /// <summary>

@@ -61,11 +61,11 @@ public static class EscPosReceiptFormatter
         b.Text(header.MerchantName, EscPosCommands.StyleDouble);
 
         // Blank header lines are skipped rather than printed empty.
-        b.Text(Blank(header.LocationName));
-        b.Text(Blank(header.AddressLine1));
-        b.Text(Blank(header.AddressLine2));
-        b.Text(Blank(header.CityRegionPostal));
-        b.Text(Blank(header.Phone));
+        b.Text(NullIfBlank(header.LocationName));
+        b.Text(NullIfBlank(header.AddressLine1));
+        b.Text(NullIfBlank(header.AddressLine2));
+        b.Text(NullIfBlank(header.CityRegionPostal));
+        b.Text(NullIfBlank(header.Phone));
         // Free header text is capped at four lines, with blank ones removed.
         foreach (var headerLine in StoreReceiptText.Lines(header.HeaderText))
         {
@@ -154,7 +154,7 @@ public static class EscPosReceiptFormatter
     /// Whitespace-only text becomes null, so Text prints nothing for it; non-blank text is passed
     /// on untrimmed.
     /// </summary>
-    private static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text;
+    private static string? NullIfBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text;
 
     private static void WriteLineItem(EscPosBuilder b, ReceiptLineItem line)
     {
@@ -246,7 +246,7 @@ public static class EscPosReceiptFormatter
         }
 
         // The return policy prints after the thank-you lines and is not capped at four lines.
-        b.Text(Blank(footer.ReturnPolicy));
+        b.Text(NullIfBlank(footer.ReturnPolicy));
         b.Left();
     }
 }

@@ -21,7 +21,7 @@ public static partial class EscPosReportFormatter
         ZReport report,
         ShiftReportKind kind,
         PrintHeader header,
-        int columns = 48,
+        int columns = EscPosReceiptFormatter.PaperColumns,
         DateTimeOffset? printedAt = null)
     {
         // The column count goes to the builder, which lays out the TwoColumn rows against it; 48

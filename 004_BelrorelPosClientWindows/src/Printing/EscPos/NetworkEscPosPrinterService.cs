@@ -302,7 +302,7 @@ public sealed class NetworkEscPosPrinterService : IEscPosTransport
         // Each AskAsync is a separate request and reply on the same socket, so replies arrive in
         // the order asked; no first reply means the printer doesn't answer the status protocol and
         // the check stops.
-        var printer = await AskAsync(socket, 1, cancellationToken);
+        var printer = await AskAsync(socket, EscPosCommands.StatusPrinter, cancellationToken);
         if (printer is not byte printerStatus)
         {
             return null;
@@ -312,7 +312,7 @@ public sealed class NetworkEscPosPrinterService : IEscPosTransport
         {
             // When offline, the n=2 reply is checked first: bit 0x04 gives CoverOpen, otherwise
             // bit 0x20 gives NoPaper, so the cover wins if both are set.
-            var paper = await AskAsync(socket, 2, cancellationToken);
+            var paper = await AskAsync(socket, EscPosCommands.StatusOfflineCause, cancellationToken);
             if (paper is { } p)
             {
                 if ((p & 0x04) != 0)
@@ -328,7 +328,7 @@ public sealed class NetworkEscPosPrinterService : IEscPosTransport
 
             // If the n=2 reply named no cause, any bit of 0x60 in the n=4 reply is read as out of
             // paper; otherwise a generic offline status is returned.
-            var detail = await AskAsync(socket, 4, cancellationToken);
+            var detail = await AskAsync(socket, EscPosCommands.StatusPaper, cancellationToken);
             if (detail is { } d && (d & 0x60) != 0)
             {
                 return NoPaper();
@@ -340,7 +340,7 @@ public sealed class NetworkEscPosPrinterService : IEscPosTransport
 
         // An online printer still gets the n=4 query: bits 0x60 mean no paper and bits 0x0C mean
         // low paper; for example, a reply of 0x1E has 0x60 clear and 0x0C set, giving PaperLow.
-        var paperSections = await AskAsync(socket, 4, cancellationToken);
+        var paperSections = await AskAsync(socket, EscPosCommands.StatusPaper, cancellationToken);
         if (paperSections is { } s)
         {
             if ((s & 0x60) != 0)
