@@ -18,8 +18,8 @@ public class ViewTemplateTests
     [Fact]
     public void EveryScreenViewModelHasItsDataTemplateInAppXaml()
     {
-        string src = SourceFolder();
-        XElement app = XDocument.Load(Path.Combine(src, "App.xaml")).Root!;
+        string client = ClientFolder();
+        XElement app = XDocument.Load(Path.Combine(client, "App.xaml")).Root!;
         // App.OnStartup shows MainWindow itself.
         Assert.Null(app.Attribute("StartupUri"));
 
@@ -41,12 +41,12 @@ public class ViewTemplateTests
         Assert.Equal(screens, templates.Keys.Order());
         foreach (string view in templates.Values)
         {
-            string file = Path.Combine(src, "Views", view + ".xaml");
+            string file = Path.Combine(client, "Views", view + ".xaml");
             Assert.True(File.Exists(file), file);
             Assert.Equal("UserControl", XDocument.Load(file).Root!.Name.LocalName);
         }
     }
 
-    private static string SourceFolder([CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "004_BelrorelPosClientWindows", "src"));
+    private static string ClientFolder([CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "Belrorel.Pos.Client.Windows"));
 }
