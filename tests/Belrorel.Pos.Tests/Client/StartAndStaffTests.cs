@@ -218,7 +218,7 @@ public sealed class StartAndStaffTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Pin_sign_in_finds_the_employee_and_refuses_a_wrong_pin()
+    public async Task Pin_sign_in_finds_the_employee_and_refuses_a_wrong_pin_or_a_till_without_a_terminal()
     {
         await SeedAsync();
         var shellTerminal = new TerminalSession(new InMemorySecretStore());
@@ -240,6 +240,14 @@ public sealed class StartAndStaffTests : IAsyncLifetime
         await login.SignInCommand.ExecuteAsync(null);
         Assert.Equal("Invalid PIN.", login.ErrorMessage);
         Assert.False(_session.IsAuthenticated);
+
+        var (merchant, location, terminal) = (_session.CurrentMerchant!, _session.CurrentLocation!, _session.CurrentTerminal!);
+        _session.ClearTerminalContext();
+        login.Pin = ClientSeedData.CashierPin;
+        await login.SignInCommand.ExecuteAsync(null);
+        Assert.Equal("Sign-in failed: No terminal in session.", login.ErrorMessage);
+        Assert.False(_session.IsAuthenticated);
+        _session.SetTerminalContext(merchant, location, terminal);
 
         login.Pin = ClientSeedData.CashierPin;
         await login.SignInCommand.ExecuteAsync(null);
